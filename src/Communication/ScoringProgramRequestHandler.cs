@@ -34,7 +34,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
 
     protected override DataConnectorLogCreator<ScoringProgramDataConnectorCommands> DataConnectorServerLogger { get; set; }
 
-    public override async Task<(ScoringProgramResponse ResponseText, bool CallDataConnectedEvent)> HandleRequest(ScoringProgramRequest request)
+    public override async Task<(ScoringProgramResponse, bool)> HandleRequest(ScoringProgramRequest request)
     {
         if (request == null)
         {
@@ -198,7 +198,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                             break;
                         case ParticipationsComplete:
                         {
-                            var forwardingTuple = await HandleNewParticipations(forceAdd: false,
+                            var forwardingTuple = await HandleNewParticipations(allowBothPlayerNumberAndName: false,
                                 new ScoringProgramResponseCreator(request.SessionGuid, currentCommand,
                                     DataConnectorResponseData.PairData),
                                 validationContext, request.SessionGuid, request.Command, request.SerializedData);
@@ -1525,7 +1525,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
             var entity = new ForBCS()
             {
                 ClubId = clubId,
-                Command = command,
+                Command = (DataConnectorCommandsToBCS)command,
                 SessionGuid = sessionGuid,
                 Data = serializedDTO,
                 TimeCreated = now,

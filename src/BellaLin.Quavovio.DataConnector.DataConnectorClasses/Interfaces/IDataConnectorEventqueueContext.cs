@@ -30,9 +30,9 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Interfaces
         Task<List<FromBCS>> GetNewResultsFromBcs(string sessionGuid, bool all);
         Task<List<FromBCS>> GetNewTdCallsFromBcs(string sessionGuid, bool all);
 
-        Task<List<ForBCS>> GetNewHandrecordsFromScoringProgram(string sessionGuid, bool all);
-        Task<List<ForBCS>> GetNewParticipationsFromScoringProgram(string sessionGuid, bool all);
-        Task<List<ForBCS>> GetNewPlayerDataFromScoringProgram(string sessionGuid, bool all);
+        Task<List<ForBCS>> GetNewHandrecordsFromScoringProgram(string sessionGuid, bool all = false);
+        Task<List<ForBCS>> GetNewParticipationsFromScoringProgram(string sessionGuid, bool all = false);
+        Task<List<ForBCS>> GetNewPlayerDataFromScoringProgram(string sessionGuid, bool all = false);
         Task<List<ForBCS>> GetNewResultsFromScoringProgram(string sessionGuid, bool all);
         Task<List<ForBCS>> GetNewTdCallsFromScoringProgram(string sessionGuid, bool all);
         Task<ForBCS> GetNewQuavovio2SettingsFromScoringProgram(string sessionGuid);

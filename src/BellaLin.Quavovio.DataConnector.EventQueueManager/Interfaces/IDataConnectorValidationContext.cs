@@ -21,13 +21,13 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Interfaces
 
         Task<List<MovementData>> GetMovementValidationData(string sessionGuid);
 
-        Task<(List<string> sectionLetters, List<int> scoringGroupNumbers)> GetSectionLettersAndScoringGroupNumbersForEvent(string eventGuid);
+        Task<(List<string> SectionLetters, List<int> ScoringGroupNumbers)> GetSectionLettersAndScoringGroupNumbersForEvent(string eventGuid);
         Task<MovementData?> GetMovementValidationData(string sessionGuid, string sectionLetters);
-        Task<List<(string, string)>> GetSectionIdsForScoringGroup(string sessionGuid, int scoringGroupNumber);
+        Task<List<(string SessionGuid, string SectionLetters)>> GetSectionIdsForScoringGroup(string sessionGuid, int scoringGroupNumber);
 
         Task<bool> AddOrReplacePlayerData(string sessionGuidForReplacement, IEnumerable<PlayerData> entitiesToAdd);
         Task<bool> StoreMovementData(IEnumerable<MovementData> entities);
 
-        Task UpdateScoringGroupIdsForSections(List<(string organizationId, string computerNumber, int scoringGroupNumber)> sectionIdsInUpdatedScoringGroups);
+        Task UpdateScoringGroupIdsForSections(List<(string SessionGuid, string SectionLetters, int ScoringGroupId)> sectionIdsInUpdatedScoringGroups);
     }
 }

@@ -75,7 +75,7 @@ public class BcsResponseCreator : ResponseCreator<DataConnectorCommunicator.Data
 }
 public class ScoringProgramResponseCreator : ResponseCreator<ScoringProgramDataConnectorCommands, ScoringProgramResponse>
 {
-	public ScoringProgramResponseCreator(string? sessionGuid, ScoringProgramDataConnectorCommands command, DataConnectorResponseData dataType)
+	public ScoringProgramResponseCreator(string? sessionGuid, ScoringProgramDataConnectorCommands command, DataConnectorResponseData dataType = DataConnectorResponseData.None)
 		: base(sessionGuid, command, dataType)
 	{
 	}

@@ -2,7 +2,9 @@ using BellaLin.Quavovio.DataConnector.ScoringProgramClient;
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Net;
 using System.Security.Principal;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,6 +19,112 @@ public abstract class DataConnectorCommunicationHttpServer<
 	where TRequest : class
 	where TResponse : class, new()
 {
+	private readonly HttpListener _listener = new();
+	private readonly string _apiCall;
+	private readonly ResponseCreator<TCommand, TResponse> _cycleResponseCreator;
+	private HttpListenerContext? _current;
+
+	/// <param name="prefix">The HttpListener prefix to serve, such as 'http://localhost:5079/' or 'http://+:5781/'.</param>
+	/// <param name="apiCall">The path that takes the POSTed requests.</param>
+	protected DataConnectorCommunicationHttpServer(string prefix, string apiCall, ResponseCreator<TCommand, TResponse> cycleResponseCreator)
+	{
+		_listener.Prefixes.Add(prefix);
+		_apiCall = "/" + apiCall.Trim('/');
+		_cycleResponseCreator = cycleResponseCreator;
+		Prefix = prefix;
+	}
+
+	public string Prefix { get; }
+
+	public int Port => new Uri(Prefix.Replace("+", "localhost").Replace("*", "localhost")).Port;
+
+	public virtual void Start() => _listener.Start();
+
+	/// <summary>
+	/// Serves one request at a time until the token is cancelled: GET / answers the version text, a POST to the
+	/// api path is handled as a <typeparamref name="TRequest"/>.
+	/// </summary>
+	public async Task RunAsync(CancellationToken cancellationToken)
+	{
+		using var registration = cancellationToken.Register(_listener.Stop);
+		while (!cancellationToken.IsCancellationRequested)
+		{
+			try
+			{
+				_current = await _listener.GetContextAsync();
+			}
+			catch (Exception) when (cancellationToken.IsCancellationRequested)
+			{
+				break;
+			}
+			try
+			{
+				await ServeAsync(_current);
+			}
+			catch (Exception e)
+			{
+				WriteToConsole($"ERROR while serving {_current.Request.HttpMethod} {_current.Request.Url?.AbsolutePath}: '{e.Message}'.");
+			}
+			finally
+			{
+				_current.Response.Close();
+			}
+		}
+	}
+
+	private async Task ServeAsync(HttpListenerContext context)
+	{
+		var path = context.Request.Url?.AbsolutePath.TrimEnd('/') ?? "";
+		if (context.Request.HttpMethod == "GET" && path.Length == 0)
+		{
+			var version = typeof(DataConnectorCommunicationServer<TCommand, TRequest, TResponse>).Assembly.GetName().Version;
+			Write(context, "text/plain", $"Quavovio dataconnector service version {version}");
+			return;
+		}
+		if (context.Request.HttpMethod != "POST" || path != _apiCall)
+		{
+			context.Response.StatusCode = (int)HttpStatusCode.NotFound;
+			return;
+		}
+		using var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding);
+		var body = await reader.ReadToEndAsync();
+		if (string.IsNullOrWhiteSpace(body))
+		{
+			Respond(_cycleResponseCreator.CreateErrorResponse(ErrorType.InvalidData, "Empty request."));
+			return;
+		}
+		TRequest? request;
+		try
+		{
+			request = JsonSerializer.Deserialize<TRequest>(body);
+		}
+		catch (Exception e)
+		{
+			Respond(_cycleResponseCreator.CreateErrorResponse(e));
+			return;
+		}
+		Respond(request == null
+			? _cycleResponseCreator.CreateErrorResponse(ErrorType.InvalidData, $"Failed to deserialize the received data to a {typeof(TRequest).Name}.")
+			: (await HandleRequest(request)).response);
+	}
+
+	protected override bool Respond(TResponse response)
+	{
+		if (_current == null)
+		{
+			return false;
+		}
+		Write(_current, "application/json", JsonSerializer.Serialize(response));
+		return true;
+	}
+
+	private static void Write(HttpListenerContext context, string contentType, string text)
+	{
+		var bytes = Encoding.UTF8.GetBytes(text);
+		context.Response.ContentType = contentType + "; charset=utf-8";
+		context.Response.ContentLength64 = bytes.Length;
+		context.Response.OutputStream.Write(bytes);
+	}
 }
 
 internal abstract class DataConnectorCommunicationPipeServer<TCommand, TRequest, TResponse>

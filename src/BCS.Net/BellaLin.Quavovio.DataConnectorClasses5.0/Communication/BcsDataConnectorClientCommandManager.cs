@@ -17,7 +17,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using static BellaLin.Quavovio.DataConnectorClasses.Communication.DataConnectorCommunicator;
+using static BellaLin.Quavovio.DataConnectorClasses.DataConnectorCommunicator;
 namespace BellaLin.Quavovio.DataConnectorClasses.Communication
 {
     public abstract class BcsDataConnectorClientCommandManager : DataConnectorClientCommandManager<DataConnectorCommandsFromBCS>

@@ -11,7 +11,7 @@ using BellaLin.Framework.Net5.Interfaces;
 using BellaLin.Framework.Net5.Logging;
 using Microsoft.EntityFrameworkCore;
 using BellaLin.Quavovio.DataConnectorClasses.Interfaces;
-using DataConnectorCommunicator = BellaLin.Quavovio.DataConnectorClasses.Communication.DataConnectorCommunicator;
+using DataConnectorCommunicator = BellaLin.Quavovio.DataConnectorClasses.DataConnectorCommunicator;
 
 namespace BellaLin.Quavovio.DataConnectorClasses.Data
 {
@@ -202,7 +202,7 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Data
 			return (list.Select(m => m.SectionLetters).Distinct().ToList(), list.Select(m => m.ScoringGroupId).Distinct().ToList());
 		}
 
-		public async Task<List<(string SessionGuid, List<string> SectionLetters)>> GetAllSessionGuidsFromMovementValidationData()
+		public async Task<List<(string, List<string>)>> GetAllSessionGuidsFromMovementValidationData()
 		{
 			var res = await MovementData
 				.Where(ClubIdFilterForMovementValidationData)

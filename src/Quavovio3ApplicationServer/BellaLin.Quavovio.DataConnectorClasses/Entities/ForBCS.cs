@@ -10,6 +10,6 @@ public class ForBCS : EntityBase, IClubId
         Data = "";
     }
     public string ClubId { get; set; }
-    public ScoringProgramDataConnectorCommands Command { get; set; }
+    public DataConnectorCommunicator.DataConnectorCommandsToBCS Command { get; set; }
     public string Data { get; set; }
 }

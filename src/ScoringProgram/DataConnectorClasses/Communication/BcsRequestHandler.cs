@@ -15,7 +15,7 @@ using BellaLin.Framework.Net5.Logging;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using BellaLin.Framework.Net5.Extensions;
-using DataConnectorCommunicator = BellaLin.Quavovio.DataConnector.ScoringProgramClient.DataConnectorCommunicator;
+using DataConnectorCommunicator = BellaLin.Quavovio.DataConnectorClasses.DataConnectorCommunicator;
 
 namespace BellaLin.Quavovio.DataConnectorClasses.Communication;
 
@@ -769,8 +769,8 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                         }
                         catch (Exception exception)
                         {
-                            var response = responseCreator.CreateErrorResponse(exception);
-                            return (false, response);
+                            var errorResponse = responseCreator.CreateErrorResponse(exception);
+                            return (false, errorResponse);
                         }
                     }
 
@@ -787,7 +787,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                             var queueDataFromScoringProgram = new ForBCS
                             {
                                 ClubId = request.ClubId,
-                                Command = ScoringProgramDataConnectorCommands.SendParticipationChange,
+                                Command = (DataConnectorCommunicator.DataConnectorCommandsToBCS)ScoringProgramDataConnectorCommands.SendParticipationChange,
                                 SessionGuid = sectionUpdateDTO.SessionGuid,
                                 Data = JsonSerializer.Serialize(sectionUpdateDTO.Participations),
                                 TimeCreated = DateTime.Now,

@@ -76,6 +76,8 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
     protected Task<bool> GetServerAccessAsync(int? timeOut = null, [CallerMemberName] string caller = "") => _gate.GetServerAccessAsync(timeOut, caller);
 
+    protected Task<bool> GetServerAccessAsync(string calledMethodName) => _gate.GetServerAccessAsync(null, calledMethodName);
+
     protected void ReleaseServerAccess() => _gate.ReleaseServerAccess();
 
     /// <summary>
