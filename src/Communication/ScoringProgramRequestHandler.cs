@@ -798,6 +798,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
             ScoringProgramRequest request)
         {
             await eventqueueContext.ResetManagementRequests();
+            request.SessionGuid = string.Empty;//queued for the event, as Init: BCS polls and accepts it without a session.
             var command = request.Command;
             ScoringProgramResponse response = new ScoringProgramResponse();
             var responseCreator = new ScoringProgramResponseCreator(request.SessionGuid, command);

@@ -389,7 +389,7 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
                 }
 
 
-                BcsResponse response = new() { RequestCommand = command, DataType = DataConnectorResponseData.Error, ErrorType = ErrorType.UnknownException };
+                BcsResponse response = new() { RequestCommand = command, DataType = DataConnectorResponseData.Error, ErrorType = ErrorType.NoConnection };
 
                 return response;
             }

@@ -1,0 +1,133 @@
+using BellaLin.Quavovio.DataConnector.ScoringProgramClient;
+using BellaLin.Quavovio.DataConnectorClasses;
+using BellaLin.Quavovio.DataConnectorClasses.Communication;
+using BellaLin.Quavovio.DataConnectorClasses.Data;
+using BellaLin.Quavovio.DataConnectorClasses.Interfaces;
+using BellaLin.Quavovio.DataConnectorClasses.SharedDTO;
+using BellaLin.Quavovio3.Infrastructure.Interfaces;
+using Xunit;
+
+namespace BellaLin.Quavovio.DataConnector.Tests;
+
+public class ClientTests
+{
+    [Fact]
+    public void PipeModeGivesThePipeClient()
+    {
+        Assert.Same(BcsDataConnectorPipeClient.Instance, BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.Pipe, "club", "licence"));
+    }
+
+    [Fact]
+    public void HttpModeGivesTheHttpClientAtTheBaseAddress()
+    {
+        var client = BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.Http, "club", "licence", "http://127.0.0.1:5781/");
+
+        Assert.Equal("http://127.0.0.1:5781", Assert.IsType<BcsDataConnectorHttpClient>(client).UrlRoot);
+    }
+
+    [Fact]
+    public void NoneModeGivesTheEmptyClient()
+    {
+        Assert.IsType<EmptyBcsDataConnectorClient>(BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.None, "club", "licence"));
+    }
+
+    [Fact]
+    public async Task RefusedBatchIsTakenOnceAndDoesNotBlockTheNextSend()
+    {
+        var service = TestService.Create();
+        using var stop = new CancellationTokenSource();
+        var running = service.RunAsync(stop.Token);
+        var client = HttpClient($"http://127.0.0.1:{service.HttpServer.Port}");
+
+        var refused = await client.SendResultsAsync([Board(1)], TestEvent.SessionGuid);
+        var taken = client.TakeRefusedResults();
+        var next = await client.SendResultsAsync([Board(2)], TestEvent.SessionGuid);
+        var takenNext = client.TakeRefusedResults();
+
+        Assert.Equal(DataConnectorResponseData.Error, refused.DataType);
+        Assert.Equal(ErrorType.LogicalError, refused.ErrorType);
+        var batch = Assert.Single(taken);
+        Assert.StartsWith("No movement is stored for session 'session-1', section 'A'", batch.Reason);
+        Assert.Equal(1, Assert.Single(batch.Results).BoardNumber);
+        Assert.Equal(DataConnectorResponseData.Error, next.DataType);
+        Assert.Equal(2, Assert.Single(Assert.Single(takenNext).Results).BoardNumber);
+        Assert.Empty(client.TakeRefusedResults());
+        stop.Cancel();
+        await running;
+    }
+
+    [Fact]
+    public async Task ResultIsAcceptedAfterInitAndNothingIsLeftToRetry()
+    {
+        var service = TestService.Create();
+        using var stop = new CancellationTokenSource();
+        var running = service.RunAsync(stop.Token);
+        var client = HttpClient($"http://127.0.0.1:{service.HttpServer.Port}");
+        await service.ScoringProgramRequestHandler.HandleRequest(TestEvent.ScoringProgramRequest(ScoringProgramDataConnectorCommands.Init, TestEvent.Init()));
+
+        var sent = await client.SendResultsAsync([Board(1)], TestEvent.SessionGuid);
+        var retry = await client.RetrySendEnqueuedResults();
+
+        Assert.True(sent.DataType == DataConnectorResponseData.ConnectionData, sent.SerializedData);
+        Assert.Equal("\"1 result were sent to the scoring program queue.\"", sent.SerializedData);
+        Assert.Equal(DataConnectorResponseData.ConnectionData, retry.DataType);
+        Assert.Equal("", retry.SerializedData);
+        Assert.Empty(client.TakeRefusedResults());
+        stop.Cancel();
+        await running;
+    }
+
+    [Fact]
+    public async Task HttpClientAnswersAnErrorWhenNothingListens()
+    {
+        var client = HttpClient($"http://127.0.0.1:{TestService.FreePort()}");
+
+        var poll = await client.PollForInitDataAsync();
+
+        Assert.Equal(DataConnectorResponseData.Error, poll.DataType);
+        Assert.Equal(ErrorType.NoConnection, poll.ErrorType);
+    }
+
+    [Fact]
+    public async Task ResultSentWhileNothingListensIsKeptAndSentOnRetry()
+    {
+        var client = HttpClient($"http://127.0.0.1:{TestService.FreePort()}");
+        var unsent = await client.SendResultsAsync([Board(1)], TestEvent.SessionGuid);
+        var service = TestService.Create();
+        using var stop = new CancellationTokenSource();
+        var running = service.RunAsync(stop.Token);
+        await service.ScoringProgramRequestHandler.HandleRequest(TestEvent.ScoringProgramRequest(ScoringProgramDataConnectorCommands.Init, TestEvent.Init()));
+        HttpClient($"http://127.0.0.1:{service.HttpServer.Port}");
+
+        var retry = await client.RetrySendEnqueuedResults();
+
+        Assert.Equal(ErrorType.NoConnection, unsent.ErrorType);
+        Assert.Equal(DataConnectorResponseData.ConnectionData, retry.DataType);
+        Assert.Empty(client.TakeRefusedResults());
+        using var context = new SqliteDataConnectorContext();
+        Assert.Single(await context.GetNewResultsFromBcs(TestEvent.SessionGuid, false));
+        stop.Cancel();
+        await running;
+    }
+
+    [Fact]
+    public async Task ConnectReportsAnErrorWhenNothingListens()
+    {
+        var client = HttpClient($"http://127.0.0.1:{TestService.FreePort()}");
+
+        var connect = await client.ConnectAsync();
+
+        Assert.Equal(DataConnectorResponseData.Error, connect.DataType);
+    }
+
+    // Table 1, round 1 (NS 1, EW 1) plays boards 1 and 2.
+    private static ResultDTO Board(int board) => TestEvent.Result(1, 1, board, ScoringDirection.Both, 1, 1);
+
+    // The HTTP client is one per process: drop what earlier tests left refused.
+    private static IBcsDataConnectorClient HttpClient(string baseAddress)
+    {
+        var client = BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.Http, "club", "licence", baseAddress);
+        client.TakeRefusedResults();
+        return client;
+    }
+}
