@@ -192,10 +192,15 @@ public class EventJobTests
         await InitAsync();
         var inside = await Program(HandrecordComplete, new[] { TestEvent.Deal(4) });
         var outside = await Program(HandrecordComplete, new[] { TestEvent.Deal(5) });
+        var misdealt = TestEvent.Deal(3);
+        misdealt.WestSpades = "A32";
+        var aceTwice = await Program(HandrecordComplete, new[] { misdealt });
         var poll = await Bcs(FromBcs.PollQueueForHandrecords, "");
 
         Assert.True(inside.DataType == DataConnectorResponseData.OK, inside.SerializedData);
         Assert.Equal(ErrorType.DataIsOutOfSync, outside.ErrorType);
+        Assert.Equal(ErrorType.LogicalError, aceTwice.ErrorType);
+        Assert.Contains("West holds Ace of spades that another hand holds too", aceTwice.SerializedData);
         Assert.Equal(inside.LastQueueItemId, poll.LastQueueItemId);
         Assert.Equal(4, Read<HandrecordDTO>(poll.SerializedData).Single().BoardNumber);
     }

@@ -1,4 +1,7 @@
+using System.Numerics;
 using System.Text.Json.Serialization;
+using BellaLin.Bridge.Net5.Enums;
+using BellaLin.Bridge.Net5.Extensions;
 
 namespace BellaLin.Quavovio.DataConnectorClasses.SharedDTO;
 
@@ -126,14 +129,6 @@ public class HandrecordDTO
 {
     private static readonly string[] SuitNames = ["spades", "hearts", "diamonds", "clubs"];
 
-    // (symbol, rank) for every symbol of DtoHelper.Cards, rank 0 = ace; longest symbols first so "10" is read before "1".
-    private static readonly (string Symbol, int Rank)[] CardSymbols = DtoHelper.Cards
-        .Split(',')
-        .SelectMany((symbols, rank) => symbols.Split(';').Select(symbol => (Symbol: symbol.Trim(), Rank: rank)))
-        .Where(card => card.Symbol.Length > 0)
-        .OrderByDescending(card => card.Symbol.Length)
-        .ToArray();
-
     public string SessionGuid { get; set; }
     public string SectionLetters { get; set; }
     public int ScoringGroupNumber { get; set; }
@@ -200,53 +195,34 @@ public class HandrecordDTO
             ("South", [SouthSpades, SouthHearts, SouthDiamonds, SouthClubs]),
             ("West", [WestSpades, WestHearts, WestDiamonds, WestClubs])
         ];
-        var cardCounts = new Dictionary<(int Suit, int Rank), int>();
+        var dealt = new CardEnum[SuitNames.Length];
         foreach (var (name, holdings) in hands)
         {
             var cardsInHand = 0;
             for (var suit = 0; suit < SuitNames.Length; suit++)
             {
-                foreach (var rank in ReadHolding(holdings[suit], $"{board}: {name} {SuitNames[suit]}"))
+                CardEnum holding;
+                try
                 {
-                    cardsInHand++;
-                    cardCounts[(suit, rank)] = cardCounts.GetValueOrDefault((suit, rank)) + 1;
+                    holding = (holdings[suit] ?? "").ToCardEnum(DtoHelper.Cards);
                 }
+                catch (FormatException e)
+                {
+                    ValidationMessages.Add($"{board}: {name} {SuitNames[suit]}: {e.Message}");
+                    continue;
+                }
+                cardsInHand += BitOperations.PopCount((uint)holding);
+                if ((dealt[suit] & holding) != CardEnum.None)
+                {
+                    ValidationMessages.Add($"{board}: {name} holds {dealt[suit] & holding} of {SuitNames[suit]} that another hand holds too.");
+                }
+                dealt[suit] |= holding;
             }
             if (cardsInHand != 13)
             {
                 ValidationMessages.Add($"{board}: {name} holds {cardsInHand} cards; a hand holds 13.");
             }
         }
-        foreach (var card in cardCounts.Where(c => c.Value > 1).OrderBy(c => c.Key))
-        {
-            var symbol = CardSymbols.Where(c => c.Rank == card.Key.Rank).Select(c => c.Symbol).First();
-            ValidationMessages.Add($"{board}: the {symbol} of {SuitNames[card.Key.Suit]} occurs {card.Value} times.");
-        }
         return ValidationMessages.Count == 0;
-    }
-
-    private List<int> ReadHolding(string holding, string description)
-    {
-        var ranks = new List<int>();
-        holding ??= string.Empty;
-        var position = 0;
-        while (position < holding.Length)
-        {
-            if (char.IsWhiteSpace(holding[position]))
-            {
-                position++;
-                continue;
-            }
-            var card = CardSymbols.FirstOrDefault(c => string.CompareOrdinal(holding, position, c.Symbol, 0, c.Symbol.Length) == 0);
-            if (card.Symbol == null)
-            {
-                ValidationMessages.Add($"{description}: '{holding[position]}' in '{holding}' is not a card.");
-                position++;
-                continue;
-            }
-            ranks.Add(card.Rank);
-            position += card.Symbol.Length;
-        }
-        return ranks;
     }
 }
