@@ -111,8 +111,8 @@ public class SessionJobTests
             Sections = [new SectionInfoDTO { SectionLetters = TestEvent.Letters }]
         };
 
-        var setStatus = await FromBcs(Bcs.SetStatus, new BCSManagementResponseDTO { EventGuid = TestEvent.EventGuid });
-        var status = await FromScoringProgram(Sp.Management, new BCSManagementRequestDTO { Command = 2 + 16 });
+        var setStatus = await FromBcs(Bcs.SetStatus, new BCSManagementResponseDTO { EventGuid = TestEvent.EventGuid, ScoringFilePath = "/srv/bridge/club-cup-2026.bms" });
+        var status = await FromScoringProgram(Sp.Management, new BCSManagementRequestDTO { Command = 2 + 4 + 16 });
         var setSessions = await FromBcs(Bcs.SetAllSessions, new BCSManagementResponseDTO { SessionInformation = [sessionInfo] });
         var sessions = await FromScoringProgram(Sp.Management, new BCSManagementRequestDTO { Command = 8 });
         var shutDown = await FromScoringProgram(Sp.Management, new BCSManagementRequestDTO { Command = 1 });
@@ -121,8 +121,9 @@ public class SessionJobTests
 
         Assert.True(setStatus.DataType == DataConnectorResponseData.OK, setStatus.SerializedData);
         Assert.Equal(DataConnectorResponseData.ServerStatusInfo, status.DataType);
-        Assert.Equal(DataConnectorCommunicator.FullDatabasePath,
-            JsonSerializer.Deserialize<BCSManagementResponseDTO>(status.SerializedData).DataConnectorFilePath);
+        var statusInfo = JsonSerializer.Deserialize<BCSManagementResponseDTO>(status.SerializedData);
+        Assert.Equal(("/srv/bridge/club-cup-2026.bms", DataConnectorCommunicator.FullDatabasePath),
+            (statusInfo.ScoringFilePath, statusInfo.DataConnectorFilePath));
         Assert.True(setSessions.DataType == DataConnectorResponseData.OK, setSessions.SerializedData);
         Assert.Equal(DataConnectorResponseData.ServerSessionInfo, sessions.DataType);
         var listed = Assert.Single(JsonSerializer.Deserialize<BCSManagementResponseDTO>(sessions.SerializedData).SessionInformation);

@@ -1042,7 +1042,6 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                             {
                                 info = JsonSerializer.Deserialize<ManagementResponse>(row.Data) ?? info;
                                 info.DataConnectorFilePath = DataConnectorCommunicator.FullDatabasePath;
-                                info.ScoringFilePath = DataConnectorCommunicator.FullDatabasePath;
                             }
                         }
                         else if (dto.Command.HasSetBits(8))
