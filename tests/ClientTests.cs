@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BellaLin.Quavovio.DataConnector.Tests;
 
-public class ClientTests
+public class ClientTests : ServiceUser
 {
     [Fact]
     public void PipeModeGivesThePipeClient()
@@ -34,10 +34,8 @@ public class ClientTests
     [Fact]
     public async Task RefusedBatchIsTakenOnceAndDoesNotBlockTheNextSend()
     {
-        var service = TestService.Create();
-        using var stop = new CancellationTokenSource();
-        var running = service.RunAsync(stop.Token);
-        var client = HttpClient($"http://127.0.0.1:{service.HttpServer.Port}");
+        await using var running = new RunningService(Service);
+        var client = HttpClient(running.BaseAddress);
 
         var refused = await client.SendResultsAsync([Board(1)], TestEvent.SessionGuid);
         var taken = client.TakeRefusedResults();
@@ -52,18 +50,14 @@ public class ClientTests
         Assert.Equal(DataConnectorResponseData.Error, next.DataType);
         Assert.Equal(2, Assert.Single(Assert.Single(takenNext).Results).BoardNumber);
         Assert.Empty(client.TakeRefusedResults());
-        stop.Cancel();
-        await running;
     }
 
     [Fact]
     public async Task ResultIsAcceptedAfterInitAndNothingIsLeftToRetry()
     {
-        var service = TestService.Create();
-        using var stop = new CancellationTokenSource();
-        var running = service.RunAsync(stop.Token);
-        var client = HttpClient($"http://127.0.0.1:{service.HttpServer.Port}");
-        await service.ScoringProgramRequestHandler.HandleRequest(TestEvent.ScoringProgramRequest(ScoringProgramDataConnectorCommands.Init, TestEvent.Init()));
+        await using var running = new RunningService(Service);
+        var client = HttpClient(running.BaseAddress);
+        await InitAsync();
 
         var sent = await client.SendResultsAsync([Board(1)], TestEvent.SessionGuid);
         var retry = await client.RetrySendEnqueuedResults();
@@ -73,8 +67,6 @@ public class ClientTests
         Assert.Equal(DataConnectorResponseData.ConnectionData, retry.DataType);
         Assert.Equal("", retry.SerializedData);
         Assert.Empty(client.TakeRefusedResults());
-        stop.Cancel();
-        await running;
     }
 
     [Fact]
@@ -93,11 +85,9 @@ public class ClientTests
     {
         var client = HttpClient($"http://127.0.0.1:{TestService.FreePort()}");
         var unsent = await client.SendResultsAsync([Board(1)], TestEvent.SessionGuid);
-        var service = TestService.Create();
-        using var stop = new CancellationTokenSource();
-        var running = service.RunAsync(stop.Token);
-        await service.ScoringProgramRequestHandler.HandleRequest(TestEvent.ScoringProgramRequest(ScoringProgramDataConnectorCommands.Init, TestEvent.Init()));
-        HttpClient($"http://127.0.0.1:{service.HttpServer.Port}");
+        await using var running = new RunningService(Service);
+        await InitAsync();
+        HttpClient(running.BaseAddress); // the one client now points at the service that is up
 
         var retry = await client.RetrySendEnqueuedResults();
 
@@ -106,8 +96,6 @@ public class ClientTests
         Assert.Empty(client.TakeRefusedResults());
         using var context = new SqliteDataConnectorContext();
         Assert.Single(await context.GetNewResultsFromBcs(TestEvent.SessionGuid, false));
-        stop.Cancel();
-        await running;
     }
 
     [Fact]

@@ -1,39 +1,21 @@
 using System.Text.Json;
 using BellaLin.Quavovio.DataConnector.ScoringProgramClient;
 using BellaLin.Quavovio.DataConnectorClasses;
-using BellaLin.Quavovio.DataConnectorClasses.Communication;
 using BellaLin.Quavovio.DataConnectorClasses.Data;
 using BellaLin.Quavovio.DataConnectorClasses.SharedDTO;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static BellaLin.Quavovio.DataConnector.ScoringProgramClient.ScoringProgramDataConnectorCommands;
-using FromBcs = BellaLin.Quavovio.DataConnectorClasses.DataConnectorCommunicator.DataConnectorCommandsFromBCS;
+using Bcs = BellaLin.Quavovio.DataConnectorClasses.DataConnectorCommunicator.DataConnectorCommandsFromBCS;
 
 namespace BellaLin.Quavovio.DataConnector.Tests;
 
 /// <summary>
 /// Jobs 1-7 of the event: each flow driven through both handlers of one service, as the program joins them.
 /// </summary>
-public class EventJobTests
+public class EventJobTests : ServiceUser
 {
     private const string Session = TestEvent.SessionGuid;
-    private readonly DataConnectorService _service = TestService.Create();
-
-    private async Task<ScoringProgramResponse> Program(ScoringProgramDataConnectorCommands command, object data, string sessionGuid = Session)
-    {
-        return (await _service.ScoringProgramRequestHandler.HandleRequest(TestEvent.ScoringProgramRequest(command, data, sessionGuid))).Item1;
-    }
-
-    private async Task<BcsResponse> Bcs(FromBcs command, object data, string sessionGuid = Session)
-    {
-        return (await _service.BcsRequestHandler.HandleRequest(TestEvent.BcsRequest(command, data, sessionGuid))).Item1;
-    }
-
-    private async Task InitAsync()
-    {
-        var init = await Program(Init, TestEvent.Init());
-        Assert.True(init.DataType == DataConnectorResponseData.OK, init.SerializedData);
-    }
 
     private static List<T> Read<T>(string json) => JsonSerializer.Deserialize<List<T>>(json);
 
@@ -49,9 +31,9 @@ public class EventJobTests
     public async Task InitIsStoredReachesBcsAndIsAccepted()
     {
         await InitAsync();
-        var poll = await Bcs(FromBcs.PollInitData, "", "");
-        var accept = await Bcs(FromBcs.AcceptInitData, poll.LastQueueItemId, "");
-        var pollAgain = await Bcs(FromBcs.PollInitData, "", "");
+        var poll = await FromBcs(Bcs.PollInitData, "", "");
+        var accept = await FromBcs(Bcs.AcceptInitData, poll.LastQueueItemId, "");
+        var pollAgain = await FromBcs(Bcs.PollInitData, "", "");
 
         Assert.Equal(DataConnectorResponseData.InitDTO, poll.DataType);
         Assert.True(poll.LastQueueItemId > 0);
@@ -69,7 +51,7 @@ public class EventJobTests
         var section = TestEvent.Section();
         section.Tables[1].Rounds[0].PairNS = 1;
 
-        var init = await Program(Init, TestEvent.Init(section));
+        var init = await FromScoringProgram(Init, TestEvent.Init(section));
 
         Assert.Equal(ErrorType.ValidationFailure, init.ErrorType);
         Assert.Contains("NS pair 1 plays 2 times", init.SerializedData);
@@ -80,10 +62,10 @@ public class EventJobTests
     [Fact]
     public async Task ContinueReachesBcsAndIsAccepted()
     {
-        var resume = await Program(Continue, new ContinueDTO { Commands = 0 });
-        var poll = await Bcs(FromBcs.PollContinueData, "", "");
-        var accept = await Bcs(FromBcs.AcceptContinueData, poll.LastQueueItemId, "");
-        var pollAgain = await Bcs(FromBcs.PollContinueData, "", "");
+        var resume = await FromScoringProgram(Continue, new ContinueDTO { Commands = 0 });
+        var poll = await FromBcs(Bcs.PollContinueData, "", "");
+        var accept = await FromBcs(Bcs.AcceptContinueData, poll.LastQueueItemId, "");
+        var pollAgain = await FromBcs(Bcs.PollContinueData, "", "");
 
         Assert.True(resume.DataType == DataConnectorResponseData.OK, resume.SerializedData);
         Assert.Equal(DataConnectorResponseData.ContinueDto, poll.DataType);
@@ -98,15 +80,15 @@ public class EventJobTests
     public async Task ResultsFromBcsAreCheckedAndPolledByTheScoringProgram()
     {
         await InitAsync();
-        var put = await Bcs(FromBcs.PutResults, new[]
+        var put = await FromBcs(Bcs.PutResults, new[]
         {
             TestEvent.Result(2, 2, 1, ScoringDirection.NorthSouth, 2, 1), TestEvent.Result(2, 2, 1, ScoringDirection.EastWest, 2, 1)
         });
-        var outOfSync = await Bcs(FromBcs.PutResults, new[] { TestEvent.Result(3, 1, 1, ScoringDirection.Both, 1, 1) });
-        var poll = await Program(PollForBoardResults, "");
-        var accept = await Program(MissingResultsQueued, poll.LastQueueItemId);
-        var pollAgain = await Program(PollForBoardResults, "");
-        var pollAll = await Program(PollForAllBoardResults, "");
+        var outOfSync = await FromBcs(Bcs.PutResults, new[] { TestEvent.Result(3, 1, 1, ScoringDirection.Both, 1, 1) });
+        var poll = await FromScoringProgram(PollForBoardResults, "");
+        var accept = await FromScoringProgram(MissingResultsQueued, poll.LastQueueItemId);
+        var pollAgain = await FromScoringProgram(PollForBoardResults, "");
+        var pollAll = await FromScoringProgram(PollForAllBoardResults, "");
 
         Assert.True(put.DataType == DataConnectorResponseData.OK, put.SerializedData);
         Assert.True(put.LastQueueItemId > 0);
@@ -118,22 +100,22 @@ public class EventJobTests
         Assert.Equal(2, Read<ResultDTO>(pollAll.SerializedData).Count);
         using var context = new SqliteDataConnectorContext();
         var row = await context.FromBCS.SingleAsync();
-        Assert.True(row.Processed && row.Command == FromBcs.PutResults && row.Id == put.LastQueueItemId);
+        Assert.True(row.Processed && row.Command == Bcs.PutResults && row.Id == put.LastQueueItemId);
     }
 
     [Fact]
     public async Task TdCallsTravelBothWays()
     {
         await InitAsync();
-        var put = await Bcs(FromBcs.PutTdCalls, new[] { TdCall() });
-        var poll = await Program(PollForTdCallStatusUpdates, "");
-        var missing = await Program(MissingTdCallsQueued, poll.LastQueueItemId);
-        var pollAgain = await Program(PollForTdCallStatusUpdates, "");
-        var complete = await Program(TdCallDataComplete, new[] { TdCall() });
-        var pollNew = await Bcs(FromBcs.PollNewTdCalls, "");
-        var accept = await Bcs(FromBcs.AcceptTdCalls, pollNew.LastQueueItemId);
-        var pollNewAgain = await Bcs(FromBcs.PollNewTdCalls, "");
-        var pollAll = await Bcs(FromBcs.PollAllTdCalls, "");
+        var put = await FromBcs(Bcs.PutTdCalls, new[] { TdCall() });
+        var poll = await FromScoringProgram(PollForTdCallStatusUpdates, "");
+        var missing = await FromScoringProgram(MissingTdCallsQueued, poll.LastQueueItemId);
+        var pollAgain = await FromScoringProgram(PollForTdCallStatusUpdates, "");
+        var complete = await FromScoringProgram(TdCallDataComplete, new[] { TdCall() });
+        var pollNew = await FromBcs(Bcs.PollNewTdCalls, "");
+        var accept = await FromBcs(Bcs.AcceptTdCalls, pollNew.LastQueueItemId);
+        var pollNewAgain = await FromBcs(Bcs.PollNewTdCalls, "");
+        var pollAll = await FromBcs(Bcs.PollAllTdCalls, "");
 
         Assert.True(put.DataType == DataConnectorResponseData.OK, put.SerializedData);
         Assert.Equal(put.LastQueueItemId, poll.LastQueueItemId);
@@ -154,13 +136,13 @@ public class EventJobTests
         var fromProgram = new PlayerDataDTO { SessionGuid = Session, PlayerNumber = "1003", FirstName = "Cas", LastName = "East", CountryCode = "NL" };
         var fromBcs = new PlayerDataDTO { SessionGuid = Session, PlayerNumber = "1004", FirstName = "Dee", LastName = "West", CountryCode = "BE" };
 
-        var complete = await Program(PlayerDataComplete, new[] { fromProgram });
-        var poll = await Bcs(FromBcs.PollQueueForPlayerData, "");
-        var accept = await Bcs(FromBcs.AcceptPlayerData, poll.LastQueueItemId);
-        var pollAgain = await Bcs(FromBcs.PollQueueForPlayerData, "");
-        var put = await Bcs(FromBcs.PutPlayerData, new[] { fromBcs });
-        var found = await Bcs(FromBcs.GetPlayer, new PlayerDataDTO { SessionGuid = Session, PlayerNumber = "1004" });
-        var unknown = await Bcs(FromBcs.GetPlayer, new PlayerDataDTO { SessionGuid = Session, PlayerNumber = "9999" });
+        var complete = await FromScoringProgram(PlayerDataComplete, new[] { fromProgram });
+        var poll = await FromBcs(Bcs.PollQueueForPlayerData, "");
+        var accept = await FromBcs(Bcs.AcceptPlayerData, poll.LastQueueItemId);
+        var pollAgain = await FromBcs(Bcs.PollQueueForPlayerData, "");
+        var put = await FromBcs(Bcs.PutPlayerData, new[] { fromBcs });
+        var found = await FromBcs(Bcs.GetPlayer, new PlayerDataDTO { SessionGuid = Session, PlayerNumber = "1004" });
+        var unknown = await FromBcs(Bcs.GetPlayer, new PlayerDataDTO { SessionGuid = Session, PlayerNumber = "9999" });
 
         Assert.True(complete.DataType == DataConnectorResponseData.OK, complete.SerializedData);
         Assert.Equal("1003", Read<PlayerDataDTO>(poll.SerializedData).Single().PlayerNumber);
@@ -176,9 +158,9 @@ public class EventJobTests
     public async Task ParticipationsOfKnownPlayersReachBcs()
     {
         await InitAsync();
-        var unknown = await Program(ParticipationsComplete, new[] { Seat("9999") });
-        var known = await Program(ParticipationsComplete, new[] { Seat("1001") });
-        var poll = await Bcs(FromBcs.PollQueueForParticipations, "");
+        var unknown = await FromScoringProgram(ParticipationsComplete, new[] { Seat("9999") });
+        var known = await FromScoringProgram(ParticipationsComplete, new[] { Seat("1001") });
+        var poll = await FromBcs(Bcs.PollQueueForParticipations, "");
 
         Assert.Equal(ErrorType.UnknownPlayer, unknown.ErrorType);
         Assert.True(known.DataType == DataConnectorResponseData.OK, known.SerializedData);
@@ -190,12 +172,12 @@ public class EventJobTests
     public async Task HandrecordsOfTheSectionsBoardsReachBcs()
     {
         await InitAsync();
-        var inside = await Program(HandrecordComplete, new[] { TestEvent.Deal(4) });
-        var outside = await Program(HandrecordComplete, new[] { TestEvent.Deal(5) });
+        var inside = await FromScoringProgram(HandrecordComplete, new[] { TestEvent.Deal(4) });
+        var outside = await FromScoringProgram(HandrecordComplete, new[] { TestEvent.Deal(5) });
         var misdealt = TestEvent.Deal(3);
         misdealt.WestSpades = "A32";
-        var aceTwice = await Program(HandrecordComplete, new[] { misdealt });
-        var poll = await Bcs(FromBcs.PollQueueForHandrecords, "");
+        var aceTwice = await FromScoringProgram(HandrecordComplete, new[] { misdealt });
+        var poll = await FromBcs(Bcs.PollQueueForHandrecords, "");
 
         Assert.True(inside.DataType == DataConnectorResponseData.OK, inside.SerializedData);
         Assert.Equal(ErrorType.DataIsOutOfSync, outside.ErrorType);

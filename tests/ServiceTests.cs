@@ -8,33 +8,26 @@ using Xunit;
 
 namespace BellaLin.Quavovio.DataConnector.Tests;
 
-public class ServiceTests
+public class ServiceTests : ServiceUser
 {
     [Fact]
     public async Task BcsHttpClientConnectsAndPollsTheRunningService()
     {
-        var service = TestService.Create();
-        using var stop = new CancellationTokenSource();
-        var running = service.RunAsync(stop.Token);
-        var client = BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.Http, "club", "licence",
-            $"http://127.0.0.1:{service.HttpServer.Port}");
+        await using var running = new RunningService(Service);
+        var client = BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.Http, "club", "licence", running.BaseAddress);
 
         var connect = await client.ConnectAsync();
         var poll = await client.PollForInitDataAsync();
 
         Assert.Equal(DataConnectorResponseData.Approved, connect.DataType);
         Assert.Equal(DataConnectorResponseData.NoData, poll.DataType);
-        stop.Cancel();
-        await running;
     }
 
     [Fact]
     public async Task EmptyPostIsAnsweredWithAnErrorAndTheServerGoesOn()
     {
-        var service = TestService.Create();
-        using var stop = new CancellationTokenSource();
-        var running = service.RunAsync(stop.Token);
-        using var http = new HttpClient { BaseAddress = new Uri(service.HttpServer.Prefix) };
+        await using var running = new RunningService(Service);
+        using var http = new HttpClient { BaseAddress = new Uri(Service.HttpServer.Prefix) };
 
         var empty = await http.PostAsync(BcsDataConnectorHttpClient.ApiCall, new StringContent(""));
         var error = JsonSerializer.Deserialize<BcsResponse>(await empty.Content.ReadAsStringAsync());
@@ -46,7 +39,5 @@ public class ServiceTests
         Assert.Equal(ErrorType.InvalidData, error.ErrorType);
         Assert.Equal(DataConnectorResponseData.OK, echo.DataType);
         Assert.Equal("123", JsonSerializer.Deserialize<string>(echo.SerializedData));
-        stop.Cancel();
-        await running;
     }
 }

@@ -16,12 +16,8 @@ namespace BellaLin.Quavovio.DataConnector.Tests;
 /// Jobs 8 to 14 of issue 4: section and scoring-group updates, added sessions, Quavovio settings, management, status
 /// notifications with the starting gate, and multiclub; each driven through both handlers of one service.
 /// </summary>
-public class SessionJobTests
+public class SessionJobTests : ServiceUser
 {
-    private DataConnectorService _service;
-
-    private DataConnectorService Service => _service ??= TestService.Create();
-
     [Fact]
     public async Task SectionUpdateReachesBcsMergedIsIdenticalWhenRepeatedAndDeletesTheSection()
     {
@@ -209,7 +205,7 @@ public class SessionJobTests
     [Fact]
     public async Task MulticlubKeepsTwoClubsQueuesAndValidationDataApart()
     {
-        _service = TestService.Create(DataConnectorConnectionMode.Multiclub);
+        Service = TestService.Create(DataConnectorConnectionMode.Multiclub);
         await InitAsync("club-1");
         await InitAsync("club-2", "event-2");
         var deletion = SectionUpdate();
@@ -230,14 +226,6 @@ public class SessionJobTests
         Assert.Null(await club2.GetMovementValidationData(TestEvent.SessionGuid, TestEvent.Letters));
     }
 
-    private async Task InitAsync(string clubId = "", string eventGuid = TestEvent.EventGuid)
-    {
-        var init = TestEvent.Init();
-        init.EventGuid = eventGuid;
-        var response = await FromScoringProgram(Sp.Init, init, "", clubId);
-        Assert.True(response.DataType == DataConnectorResponseData.OK, response.SerializedData);
-    }
-
     private static SectionUpdateDTO SectionUpdate()
     {
         var section = TestEvent.Section();
@@ -246,16 +234,5 @@ public class SessionJobTests
             SessionGuid = section.SessionGuid, Letters = section.Letters, ScoringGroupNumber = section.ScoringGroupNumber,
             Winners = section.Winners, Tables = section.Tables
         };
-    }
-
-    private async Task<ScoringProgramResponse> FromScoringProgram(Sp command, object data, string sessionGuid = TestEvent.SessionGuid,
-        string clubId = "")
-    {
-        return (await Service.ScoringProgramRequestHandler.HandleRequest(TestEvent.ScoringProgramRequest(command, data, sessionGuid, clubId))).Item1;
-    }
-
-    private async Task<BcsResponse> FromBcs(Bcs command, object data, string sessionGuid = TestEvent.SessionGuid, string clubId = "")
-    {
-        return (await Service.BcsRequestHandler.HandleRequest(TestEvent.BcsRequest(command, data, sessionGuid, clubId))).Item1;
     }
 }

@@ -1,14 +1,10 @@
-using System.Text.Json;
-using BellaLin.Quavovio.DataConnector.ScoringProgramClient;
-using BellaLin.Quavovio.DataConnectorClasses;
-using BellaLin.Quavovio.DataConnectorClasses.Communication;
 using BellaLin.Quavovio.DataConnectorClasses.SharedDTO;
 
 namespace BellaLin.Quavovio.DataConnector.Tests;
 
 /// <summary>
 /// One small event: one session, one scoring group, section "A" with two tables and two rounds, two players and one
-/// deal; and the requests that carry it.
+/// deal.
 /// </summary>
 public static class TestEvent
 {
@@ -65,17 +61,5 @@ public static class TestEvent
     {
         SessionGuid = SessionGuid, SectionLetters = Letters, TableNumber = table, RoundNumber = round, BoardNumber = board,
         ScoringDirection = (int)direction, PairNorthSouth = ns, PairEastWest = ew
-    };
-
-    public static ScoringProgramRequest ScoringProgramRequest(ScoringProgramDataConnectorCommands command, object data,
-        string sessionGuid = SessionGuid, string clubId = "") => new()
-    {
-        ClubId = clubId, SessionGuid = sessionGuid, Command = command, SerializedData = data as string ?? JsonSerializer.Serialize(data)
-    };
-
-    public static BcsRequest BcsRequest(DataConnectorCommunicator.DataConnectorCommandsFromBCS command, object data,
-        string sessionGuid = SessionGuid, string clubId = "") => new()
-    {
-        ClubId = clubId, SessionGuid = sessionGuid, Command = command, SerializedData = data as string ?? JsonSerializer.Serialize(data)
     };
 }
