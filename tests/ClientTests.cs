@@ -1,3 +1,4 @@
+using System.Text.Json;
 using BellaLin.Quavovio.DataConnector.ScoringProgramClient;
 using BellaLin.Quavovio.DataConnectorClasses;
 using BellaLin.Quavovio.DataConnectorClasses.Communication;
@@ -23,6 +24,16 @@ public class ClientTests : ServiceUser
         var client = BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.Http, "club", "licence", "http://127.0.0.1:5781/");
 
         Assert.Equal("http://127.0.0.1:5781", Assert.IsType<BcsDataConnectorHttpClient>(client).UrlRoot);
+    }
+
+    [Fact]
+    public void LocalHostModeSetsTheLocalHostFlagAndTheCloudModeClearsIt()
+    {
+        BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.HttpLocalHost, "club", "licence");
+        var localHost = BcsDataConnectorHttpClient.UseLocalHost;
+        BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.HttpAzure, "club", "licence");
+
+        Assert.Equal((true, false), (localHost, BcsDataConnectorHttpClient.UseLocalHost));
     }
 
     [Fact]
@@ -67,6 +78,24 @@ public class ClientTests : ServiceUser
         Assert.Equal(DataConnectorResponseData.ConnectionData, retry.DataType);
         Assert.Equal("", retry.SerializedData);
         Assert.Empty(client.TakeRefusedResults());
+    }
+
+    [Fact]
+    public async Task ResultsOfTwoSessionsAreSentAsOneBatchPerSession()
+    {
+        await using var running = new RunningService(Service);
+        var client = HttpClient(running.BaseAddress);
+        await InitAsync();
+        var otherSession = Board(2);
+        otherSession.SessionGuid = "session-2";
+
+        await client.SendResultsAsync([Board(1), otherSession], TestEvent.SessionGuid);
+
+        var refused = Assert.Single(client.TakeRefusedResults());
+        Assert.Equal(("session-2", 2), (refused.SessionGuid, Assert.Single(refused.Results).BoardNumber));
+        using var context = new SqliteDataConnectorContext();
+        var filed = JsonSerializer.Deserialize<List<ResultDTO>>(Assert.Single(await context.GetNewResultsFromBcs(TestEvent.SessionGuid, false)).Data);
+        Assert.Equal(1, Assert.Single(filed).BoardNumber);
     }
 
     [Fact]

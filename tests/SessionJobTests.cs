@@ -29,6 +29,9 @@ public class SessionJobTests : ServiceUser
         var first = await FromScoringProgram(Sp.UpdateSection, update);
         var poll = await FromBcs(Bcs.PollMovementUpdateData, "");
         var again = await FromScoringProgram(Sp.UpdateSection, update);
+        update.Tables[0].Rounds = [update.Tables[0].Rounds[0]];
+        var shortened = await FromScoringProgram(Sp.UpdateSection, update);
+        var shortenedPoll = await FromBcs(Bcs.PollMovementUpdateData, "");
         update.IsDeleted = true;
         var deleted = await FromScoringProgram(Sp.UpdateSection, update);
 
@@ -40,6 +43,9 @@ public class SessionJobTests : ServiceUser
         Assert.Equal((1, 2, 5, 6), (table.TableNumber, round.RoundNumber, round.LowBoardNumber, round.HighBoardNumber));
         Assert.Equal((DataConnectorResponseData.Warning, ErrorType.BctWarnings), (again.DataType, again.ErrorType));
         Assert.Contains("identical", again.SerializedData);
+        Assert.True(shortened.DataType == DataConnectorResponseData.Info, shortened.SerializedData);
+        var padding = Assert.Single(JsonSerializer.Deserialize<List<SectionUpdateDTO>>(shortenedPoll.SerializedData).Last().Tables).Rounds;
+        Assert.Equal((1, 2), (Assert.Single(padding).TableNumber, padding[0].RoundNumber));
         Assert.True(deleted.DataType == DataConnectorResponseData.Info, deleted.SerializedData);
         using var context = new SqliteDataConnectorContext();
         Assert.Null(await context.GetMovementValidationData(TestEvent.SessionGuid, TestEvent.Letters));

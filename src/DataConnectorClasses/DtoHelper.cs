@@ -123,6 +123,7 @@ public class DtoHelper
                         {
                             SessionGuid = originalTable.SessionGuid,
                             SectionLetters = originalTable.SectionLetters,
+                            TableNumber = originalTable.TableNumber,
                             RoundNumber = roundNr
                         });
                         roundNr++;

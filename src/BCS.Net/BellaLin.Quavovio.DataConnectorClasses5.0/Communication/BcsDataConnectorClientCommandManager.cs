@@ -239,8 +239,8 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
                 .GroupBy(
                     dto => new { dto.SessionGuid, dto.SectionLetters, dto.TableNumber, dto.BoardNumber, dto.RoundNumber, dto.ScoringDirection })
                 .Select(g => g.Last())
-                .ToList();
-            _unsentResults.Enqueue(dtoLists);
+                .GroupBy(dto => dto.SessionGuid);
+            foreach (var dtoList in dtoLists) _unsentResults.Enqueue(dtoList.ToList());
 
             var (response, resultsSent) = await SendUnsentResultsAsync();
             if (response == null)

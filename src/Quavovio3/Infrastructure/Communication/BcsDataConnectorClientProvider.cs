@@ -18,8 +18,8 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
             {
                 DataConnectorConnectionMode.Pipe => BcsDataConnectorPipeClient.Instance,
                 DataConnectorConnectionMode.Http => CreateHttpLanClient(clubId, licenceKey, httpBaseAddress),
-                DataConnectorConnectionMode.HttpLocalHost => BcsDataConnectorHttpClient.Instance(clubId, licenceKey, useLocalHost: false),
-                DataConnectorConnectionMode.HttpAzure => BcsDataConnectorHttpClient.Instance(clubId, licenceKey, useLocalHost: true),
+                DataConnectorConnectionMode.HttpLocalHost => BcsDataConnectorHttpClient.Instance(clubId, licenceKey, useLocalHost: true),
+                DataConnectorConnectionMode.HttpAzure => BcsDataConnectorHttpClient.Instance(clubId, licenceKey, useLocalHost: false),
                 DataConnectorConnectionMode.None => new EmptyBcsDataConnectorClient(),
                 _ => throw new System.NotImplementedException()
             };

@@ -861,6 +861,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
                                                                                      message: message,
                                                                                      exception: null);
                 DataConnectorServerLogger.LogRecord(entry);
+                throw new InvalidOperationException(message);
             }
         }
     }
