@@ -164,54 +164,48 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                         case GetQuavovioSettings:
                         case GetCurrentQuavovioSettings:
                         {
-                            var tuple = currentCommand == GetQuavovioSettings
+                            (forwardToBcsQueue, response) = currentCommand == GetQuavovioSettings
                                 ? await HandleQuavovioSettingsUpdateAsync<Quavovio2SettingsDTO>(
                                     new ScoringProgramResponseCreator(request.SessionGuid, currentCommand, DataConnectorResponseData.OptionData),
                                     eventQueueContext, validationContext, request.SessionGuid, currentCommand, request.SerializedData)
                                 : await HandleQuavovioSettingsUpdateAsync<Quavovio3SettingsDTO>(
                                     new ScoringProgramResponseCreator(request.SessionGuid, currentCommand, DataConnectorResponseData.BmproOptionData),
                                     eventQueueContext, validationContext, request.SessionGuid, currentCommand, request.SerializedData);
-                            (forwardToBcsQueue, response) = tuple;
                         }
                             break;
                         case BoardDataComplete:
                         {
-                            var forwardingTuple = await HandleNewBoardResults(
+                            (forwardToBcsQueue, response) = await HandleNewBoardResults(
                                 new ScoringProgramResponseCreator(request.SessionGuid, currentCommand, DataConnectorResponseData.BoardResult),
                                 validationContext, request.SessionGuid, currentCommand, request.SerializedData);
-                            (forwardToBcsQueue, response) = forwardingTuple;
                         }
                             break;
                         case TdCallDataComplete:
                         {
-                            var forwardingTuple = await HandleNewTdCallStatusUpdates(new ScoringProgramResponseCreator(request.SessionGuid, currentCommand, DataConnectorResponseData.TDCallResult),
+                            (forwardToBcsQueue, response) = await HandleNewTdCallStatusUpdates(new ScoringProgramResponseCreator(request.SessionGuid, currentCommand, DataConnectorResponseData.TDCallResult),
                                 validationContext, request.SessionGuid, currentCommand, request.SerializedData);
-                            (forwardToBcsQueue, response) = forwardingTuple;
                         }
                             break;
                         case PlayerDataComplete:
                         {
-                            var forwardingTuple = await HandleNewPlayerData(new ScoringProgramResponseCreator(request.SessionGuid, currentCommand, DataConnectorResponseData.PlayerData),
+                            (forwardToBcsQueue, response) = await HandleNewPlayerData(new ScoringProgramResponseCreator(request.SessionGuid, currentCommand, DataConnectorResponseData.PlayerData),
                                 validationContext, request.SessionGuid, request.Command, request.SerializedData, request.ClubId);
-                            (forwardToBcsQueue, response) = forwardingTuple;
                         }
                             break;
                         case ParticipationsComplete:
                         {
-                            var forwardingTuple = await HandleNewParticipations(allowBothPlayerNumberAndName: false,
+                            (forwardToBcsQueue, response) = await HandleNewParticipations(allowBothPlayerNumberAndName: false,
                                 new ScoringProgramResponseCreator(request.SessionGuid, currentCommand,
                                     DataConnectorResponseData.PairData),
                                 validationContext, request.SessionGuid, request.Command, request.SerializedData);
-                            (forwardToBcsQueue, response) = forwardingTuple;
                         }
                             break;
                         case HandrecordComplete:
                         {
-                            var forwardingTuple = await HandleNewHandrecords(
+                            (forwardToBcsQueue, response) = await HandleNewHandrecords(
                                 new ScoringProgramResponseCreator(request.SessionGuid, currentCommand,
                                     DataConnectorResponseData.Handrecord),
                                 validationContext, request.SessionGuid, currentCommand, request.SerializedData);
-                            (forwardToBcsQueue, response) = forwardingTuple;
                         }
                             break;
                         case UpdateBoardResults:
@@ -499,8 +493,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
 
                 //Provide the QueueDataResponse: just pass the serialized list on the response
                 int upToId = tdCallsRows.MaxOrDefault(data => data.Id);
-                var serverResponse = responseCreator.CreateQueueDataResponse(upToId, serializedData);
-                return (true,serverResponse);
+                return (true,responseCreator.CreateQueueDataResponse(upToId, serializedData));
             }
             catch (Exception e)
             {
@@ -540,8 +533,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                 
                 //Provide the QueueDataResponse: just pass the serialized list on the response
                 int upToId = playerDataRows.MaxOrDefault(data => data.Id);
-                var serverResponse = responseCreator.CreateQueueDataResponse(upToId, serializedPlayerData);
-                return (true,serverResponse);
+                return (true,responseCreator.CreateQueueDataResponse(upToId, serializedPlayerData));
             }
             catch (Exception e)
             {
@@ -606,10 +598,10 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                 var handRecordRows = await context.GetNewHandrecordsFromBcs(request.SessionGuid, all);
                 //The data attribute has a json array with HandRecordDTO's; combine these into one list 
                 var handRecordsConsolidated = new List<HandrecordDTO>();
-                foreach (var handrecord in handRecordRows)
+                foreach (var handrecordRow in handRecordRows)
                 {
                     List<HandrecordDTO> handrecordDtos =
-                        JsonSerializer.Deserialize<List<HandrecordDTO>>(handrecord.Data) ??
+                        JsonSerializer.Deserialize<List<HandrecordDTO>>(handrecordRow.Data) ??
                         new List<HandrecordDTO>();
                     handRecordsConsolidated.AddRange(handrecordDtos);
                 }
@@ -630,7 +622,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
         }
 #endregion
 #region New Event
-        private async Task<(ScoringProgramResponse response, bool acceptData, int command)>
+        private async Task<(ScoringProgramResponse response, bool forwardToBcsQueue, int commands)>
             HandleNewEventInitialization(IDataConnectorEventqueueContext eventqueueContext, 
                 IDataConnectorValidationContext fullContext, ScoringProgramRequest request)
         {
@@ -713,12 +705,12 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                         var movements = helper.GetMovements();
                         foreach (var movement in movements)
                         {
-                            var results = movement.Validate();
-                            if (results.Any())
+                            var validationResults = movement.Validate();
+                            if (validationResults.Any())
                             {
                                 var message = $"Invalid movement for section {movement.Name}" +
                                               Environment.NewLine +
-                                              string.Join(";", results.Select(err => err.ErrorMessage));
+                                              string.Join(";", validationResults.Select(err => err.ErrorMessage));
                                 response = responseCreator.CreateErrorResponse(ErrorType.ValidationFailure, message);
                                 return (response, false, -1);
                             }
@@ -794,7 +786,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
             #endregion
         }
 
-        private async Task<(ScoringProgramResponse response, bool acceptData, int commands)> HandleContinuation(IDataConnectorEventqueueContext eventqueueContext,
+        private async Task<(ScoringProgramResponse response, bool forwardToBcsQueue, int commands)> HandleContinuation(IDataConnectorEventqueueContext eventqueueContext,
             ScoringProgramRequest request)
         {
             await eventqueueContext.ResetManagementRequests();
@@ -863,7 +855,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
         }
 
 
-        private async Task<(ScoringProgramResponse response, bool acceptData )> HandleScoringGroupsUpdate(IDataConnectorValidationContext context, ScoringProgramRequest request)
+        private async Task<(ScoringProgramResponse response, bool forwardToBcsQueue )> HandleScoringGroupsUpdate(IDataConnectorValidationContext context, ScoringProgramRequest request)
         {
             var currentCommand = request.Command;
             string sessionGuid = request.SessionGuid;
@@ -991,7 +983,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
             }
         }
         
-        private async Task<(ScoringProgramResponse response, bool acceptData)> HandleManagementRequest(IDataConnectorEventqueueContext context, ScoringProgramRequest request)
+        private async Task<(ScoringProgramResponse response, bool forwardToBcsQueue)> HandleManagementRequest(IDataConnectorEventqueueContext context, ScoringProgramRequest request)
         {
             //A very simple request: the data carries an DataConnectorMngmtRequest, then
             // a Dataconnectorstatus mgmt-request-response (an EventEntity in json)
@@ -1165,8 +1157,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                     //Forward both to BCS event queue, and return to the caller to ollow the flow
                     await ForwardToBcsQueue(eventqueueContext, currentCommand, sessionGuid,
                         JsonSerializer.Serialize(updatedSection), request.ClubId);
-                    ScoringProgramResponse result2 = responseCreator.CreateQueueDataResponse(-1, JsonSerializer.Serialize(updatedSection), DataConnectorResponseData.Info);                    
-                    return (result2, true);
+                    return (responseCreator.CreateQueueDataResponse(-1, JsonSerializer.Serialize(updatedSection), DataConnectorResponseData.Info), true);
                 }
                 ( bool valid, List<string> errors) = await CheckMovementData(updatedSection);
                 if (!valid)
@@ -1279,18 +1270,18 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                 var matching = usedLetters.Intersect(movementAddedLetters).ToList();
                 if (matching.Any())
                 {
-                    string commaSeparatedLetters = "The sections " + string.Join(", ", matching) +
+                    string message = "The sections " + string.Join(", ", matching) +
                                                    " are already used by the running session. Please specify other letters for the sections of the added session.";
-                    ScoringProgramResponse result = responseCreator.CreateErrorResponse(ErrorType.ValidationFailure,commaSeparatedLetters);
+                    ScoringProgramResponse result = responseCreator.CreateErrorResponse(ErrorType.ValidationFailure,message);
                     return (result, false);
                 }
                 var movementAddedScoringGroupNumbers =  addSessionDto.Session.ScoringGroups.ToList().Select(s => s.ScoringGroupNumber).ToList();
                 var matchingNumbers = usedNumbers.Intersect(movementAddedScoringGroupNumbers).ToList();
                 if (matchingNumbers.Any())
                 {
-                    string commaSeparatedLetters = "The scoringgroup numbers " + string.Join(", ", matchingNumbers) +
+                    string message = "The scoringgroup numbers " + string.Join(", ", matchingNumbers) +
                                                    " are already used by the running session. Please specify other numebers for the scoringgroups of the added session.";
-                    ScoringProgramResponse result = responseCreator.CreateErrorResponse(ErrorType.ValidationFailure,commaSeparatedLetters);
+                    ScoringProgramResponse result = responseCreator.CreateErrorResponse(ErrorType.ValidationFailure,message);
                     return (result, false);
                 }
                 foreach (var section in newSections)
@@ -1341,8 +1332,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
             {
                 ReleaseServerAccess();
             }
-            ScoringProgramResponse output = responseCreator.CreateOkResponse("New session accepted.");
-            return (output, true);
+            return (responseCreator.CreateOkResponse("New session accepted."), true);
         }
 
         /// <summary>
@@ -1424,8 +1414,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                 }
                 string args = String.Join(" ", programArguments);
 
-                string key = "STARTUP:" + args;
-                var startupRequestLogInfo = new DataConnectorLogCreator<ScoringProgramDataConnectorCommands>.DataConnectorLogRecord(Debug, LoggingSource,ScoringProgramDataConnectorCommands.None,String.Empty, key);
+                var startupRequestLogInfo = new DataConnectorLogCreator<ScoringProgramDataConnectorCommands>.DataConnectorLogRecord(Debug, LoggingSource,ScoringProgramDataConnectorCommands.None,String.Empty, "STARTUP:" + args);
                 DataConnectorServerLogger.LogRecord(startupRequestLogInfo);
                 FileUtil.StartProcess(executable, args, null);
                 return true;
@@ -1471,10 +1460,10 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                 DataConnectorLogCreator<ScoringProgramDataConnectorCommands>.DataConnectorLogRecord logData = new (Debug,
                     LoggingSource,request.Command, DataConnectorLogCreator<ScoringProgramDataConnectorCommands>.DataConnectorLogRecord.HumanReadableJson(request.SerializedData),
                     $"SessionGuid: '{request.SessionGuid}' " + remark);
-                (string first, string second) = DataConnectorServerLogger.CreateRequestLogContent(logData, eventQueueItemId);
-                ScoringProgramRequestHandlingLogger.Debug(first);
-                if (!second.IsNullOrEmpty())
-                    ScoringProgramRequestHandlingLogger.Debug(second);
+                (string header, string json) = DataConnectorServerLogger.CreateRequestLogContent(logData, eventQueueItemId);
+                ScoringProgramRequestHandlingLogger.Debug(header);
+                if (!json.IsNullOrEmpty())
+                    ScoringProgramRequestHandlingLogger.Debug(json);
             }
             catch (Exception e)
             {
@@ -1490,15 +1479,15 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                     ? null
                     : response.LastQueueItemId;
                 DataConnectorLogCreator<ScoringProgramDataConnectorCommands>.DataConnectorLogRecord logData = new(Debug, LoggingSource,response.RequestCommand,
-                    DataConnectorLogCreator<DataConnectorCommandsFromBCS>.DataConnectorLogRecord.HumanReadableJson(response.SerializedData),
+                    DataConnectorLogCreator<ScoringProgramDataConnectorCommands>.DataConnectorLogRecord.HumanReadableJson(response.SerializedData),
                     $"SessionGuid: '{response.SessionGuid}'");
 
-                (string first, string second) =
+                (string header, string json) =
                     DataConnectorServerLogger.CreateResponseLogContent(logData,
                         response.DataType, response.ErrorType, queueItemNumber);
-                ScoringProgramRequestHandlingLogger.Debug(first);
-                if (!second.IsNullOrEmpty())
-                    ScoringProgramRequestHandlingLogger.Debug(second);
+                ScoringProgramRequestHandlingLogger.Debug(header);
+                if (!json.IsNullOrEmpty())
+                    ScoringProgramRequestHandlingLogger.Debug(json);
             }
             catch (Exception e)
             {
