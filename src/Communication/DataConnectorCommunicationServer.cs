@@ -250,10 +250,10 @@ internal abstract class DataConnectorCommunicationPipeServer<TCommand, TRequest,
 					break;
 				}
 			}
-			TRequest? sppRequest;
+			TRequest? deserializedRequest;
 			try
 			{
-				sppRequest = JsonSerializer.Deserialize<TRequest>(request);
+				deserializedRequest = JsonSerializer.Deserialize<TRequest>(request);
 			}
 			catch (Exception e)
 			{
@@ -265,7 +265,7 @@ internal abstract class DataConnectorCommunicationPipeServer<TCommand, TRequest,
 				}
 				continue;
 			}
-			if (sppRequest == null)
+			if (deserializedRequest == null)
 			{
 				string message = $"Failed to deserialize the received data to a {typeof(TRequest).Name}.";
 				DataConnectorLogger.LogError(new Exception(message), LoggingSource);
@@ -281,7 +281,7 @@ internal abstract class DataConnectorCommunicationPipeServer<TCommand, TRequest,
 			}
 			try
 			{
-				(TResponse response, continueReading) = await HandleRequest(sppRequest);
+				(TResponse response, continueReading) = await HandleRequest(deserializedRequest);
 				this.Respond(response);
 				if (!continueReading)
 				{

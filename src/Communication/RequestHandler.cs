@@ -38,7 +38,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
     public RequestHandler(Func<IDataConnectorValidationContext> getValidationContext,
                           Func<IDataConnectorEventqueueContext> getEventqueueContext,
                           DataConnectorLoggingSource loggingSource,
-                          DataConnectorConnectionMode connectionType,
+                          DataConnectorConnectionMode connectionMode,
                           SemaphoreSlim? sharedAccessSemaphore = null
         )
     {
@@ -46,7 +46,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         _getValidationContext = getValidationContext;
         _getEventqueueContext = getEventqueueContext;
         _gate = new(sharedSemaphore: sharedAccessSemaphore);
-        ConnectionMode = connectionType;
+        ConnectionMode = connectionMode;
     }
 
     public DataConnectorLoggingSource LoggingSource { get; private set; }
@@ -57,11 +57,11 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
     /// </summary>
     /// <param name="request"></param>
     /// <returns></returns>
-    public abstract Task<(TResponse response, bool returnImmediately)> HandleRequest(TRequest request);
+    public abstract Task<(TResponse response, bool continueReading)> HandleRequest(TRequest request);
 
     protected abstract void LogRequest(TRequest request, int? eventQueueItemId, string remark = "");
 
-    protected abstract void LogResponse(TResponse request);
+    protected abstract void LogResponse(TResponse response);
 
     /// <summary>
     /// Notify the UI of the activity
@@ -101,7 +101,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
                         CountryCode = dto.CountryCode ?? String.Empty
                     });
 
-    protected async Task<(bool returnImmediately, TResponse? response)> HandleQuavovioSettingsUpdateAsync<TQuavovioSettings>(ResponseCreator<TCommand, TResponse> responseCreator,
+    protected async Task<(bool forwardToQueue, TResponse? response)> HandleQuavovioSettingsUpdateAsync<TQuavovioSettings>(ResponseCreator<TCommand, TResponse> responseCreator,
                                                                                                                                  IDataConnectorEventqueueContext eventqueueContext,
                                                                                                                                  IDataConnectorValidationContext validationContext,
                                                                                                                                  string? sessionGuid,
@@ -110,7 +110,6 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
                                                                                                                                 )
         where TQuavovioSettings : QuavovioSettingsDTO
     {
-        var currentCommand = command;
         TResponse response;
 
         //Wait for access to the movementservices (queue is empty, movementdata is available on SQL-server). No serviceinitialisation is in progress.
@@ -128,7 +127,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
             {
                 dtos = JsonSerializer.Deserialize<List<TQuavovioSettings>>(jsonData) ?? [];
 
-                Notify(currentCommand, dtos);
+                Notify(command, dtos);
 
                 if (!dtos.Any())
                 {
@@ -178,12 +177,11 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
             try
             {
-                var movementToSessionSectionGroups = dtos.GroupBy(d => (d.SessionGuid, d.SectionLetters));
+                var settingsToSessionSectionGroups = dtos.GroupBy(d => (d.SessionGuid, d.SectionLetters));
 
-                foreach (var movementToSessionSectionGroup in movementToSessionSectionGroups)
+                foreach (var groupedSettings in settingsToSessionSectionGroups)
                 {
-                    var section_letters = movementToSessionSectionGroup.Key.SectionLetters;
-                    var letters = section_letters;
+                    var letters = groupedSettings.Key.SectionLetters;
 
                     var (graph, _) = await GetSectionGraphForValidation(validationContext, sessionGuid, letters);
 
@@ -215,14 +213,13 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool returnImmediately, TResponse? response)> HandleNewBoardResults(ResponseCreator<TCommand, TResponse> responseCreator,
+    protected async Task<(bool forwardToQueue, TResponse? response)> HandleNewBoardResults(ResponseCreator<TCommand, TResponse> responseCreator,
                                                                                               IDataConnectorValidationContext validationContext,
                                                                                               string? sessionGuid,
                                                                                               TCommand command,
                                                                                               string jsonData
                                                                                               )
     {
-        var currentCommand = command;
         TResponse response;
 
         //Wait for access to the movementservices (queue is empty, movementdata is available on SQL-server). No serviceinitialisation is in progress.
@@ -240,7 +237,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
             {
                 dtos = JsonSerializer.Deserialize<List<ResultDTO>>(jsonData) ?? [];
 
-                Notify(currentCommand, dtos);
+                Notify(command, dtos);
 
                 if (!dtos.Any())
                 {
@@ -275,8 +272,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
                 foreach (var groupedResults in resultToSessionSectionGroups)
                 {
-                    var section_letters = groupedResults.Key.SectionLetters;
-                    var letters = section_letters;
+                    var letters = groupedResults.Key.SectionLetters;
 
                     var (graph, _) = await GetSectionGraphForValidation(validationContext, sessionGuid, letters);
 
@@ -397,13 +393,12 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool returnImmediately, TResponse? response)> HandleNewTdCallStatusUpdates(ResponseCreator<TCommand, TResponse> responseCreator,
+    protected async Task<(bool forwardToQueue, TResponse? response)> HandleNewTdCallStatusUpdates(ResponseCreator<TCommand, TResponse> responseCreator,
                                                                                                      IDataConnectorValidationContext validationContext,
                                                                                                      string? sessionGuid,
                                                                                                      TCommand command,
                                                                                                      string jsonData)
     {
-        var currentCommand = command;
         TResponse response;
 
         //Wait for access to the movementservices (queue is empty, movementdata is available on SQL-server). No serviceinitialisation is in progress.
@@ -421,7 +416,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
             {
                 dtos = JsonSerializer.Deserialize<List<TdCallDTO>>(jsonData) ?? [];
 
-                Notify(currentCommand, dtos);
+                Notify(command, dtos);
 
                 if (!dtos.Any())
                 {
@@ -454,10 +449,9 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
                 var tdcallsToSessionSectionGroups = dtos.GroupBy(d => (d.SessionGuid, d.SectionLetters));
 
-                foreach (var groupedResults in tdcallsToSessionSectionGroups)
+                foreach (var groupedTdCalls in tdcallsToSessionSectionGroups)
                 {
-                    var section_letters = groupedResults.Key.SectionLetters;
-                    var letters = section_letters;
+                    var letters = groupedTdCalls.Key.SectionLetters;
 
                     var (graph, _) = await GetSectionGraphForValidation(validationContext, sessionGuid, letters);
 
@@ -476,9 +470,9 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
                     bool isValid = true;
 
-                    foreach (var result in groupedResults)
+                    foreach (var tdCall in groupedTdCalls)
                     {
-                        var tupleOfIsValidAndMessages = CheckMovementData(graph, result);
+                        var tupleOfIsValidAndMessages = CheckMovementData(graph, tdCall);
 
                         errorMessages.AddRange(tupleOfIsValidAndMessages.messages);
 
@@ -515,7 +509,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool returnImmediately, TResponse? response)> HandleNewHandrecords(ResponseCreator<TCommand, TResponse> responseCreator,
+    protected async Task<(bool forwardToQueue, TResponse? response)> HandleNewHandrecords(ResponseCreator<TCommand, TResponse> responseCreator,
                                                                                              IDataConnectorValidationContext validationContext,
                                                                                              string? sessionGuid,
                                                                                              TCommand command,
@@ -523,7 +517,6 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
                                                                                             )
     {
         List<HandrecordDTO> dtos = new List<HandrecordDTO>();
-        var currentCommand = command;
         TResponse response = new();
 
         //Wait for access to the movementservices (queue is empty, movementdata is available on SQL-server). No serviceinitialisation is in progress.
@@ -539,7 +532,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
             {
                 dtos = JsonSerializer.Deserialize<List<HandrecordDTO>>(jsonData) ?? [];
 
-                Notify(currentCommand, dtos);
+                Notify(command, dtos);
             }
             catch (Exception exc)
             {
@@ -571,8 +564,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
                 foreach (var groupedHandrecord in handrecordsToSessionSectionGroups)
                 {
-                    var section_letters = groupedHandrecord.Key.SectionLetters;
-                    var letters = section_letters;
+                    var letters = groupedHandrecord.Key.SectionLetters;
 
                     var (graph, _) = await GetSectionGraphForValidation(validationContext, sessionGuid, letters);
 
@@ -631,7 +623,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool returnImmediately, TResponse? response)> HandleNewPlayerData(ResponseCreator<TCommand, TResponse> responseCreator,
+    protected async Task<(bool forwardToQueue, TResponse? response)> HandleNewPlayerData(ResponseCreator<TCommand, TResponse> responseCreator,
                                                                                             IDataConnectorValidationContext validationContext,
                                                                                             string? sessionGuid,
                                                                                             TCommand command,
@@ -724,11 +716,8 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
             foreach (var groupedParticipation in participationsToSessionSectionGroups)
             {
-                var session_guid = groupedParticipation.Key.SessionGuid;
-
-                var sessionGuid = session_guid;
-                var section_letters = groupedParticipation.Key.SectionLetters;
-                var letters = section_letters;
+                var sessionGuid = groupedParticipation.Key.SessionGuid;
+                var letters = groupedParticipation.Key.SectionLetters;
 
                 var (graph, _) = await GetSectionGraphForValidation(validationContext, sessionGuid, letters);
 
@@ -845,9 +834,9 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
     protected async Task StorePlayerDataForFutureValidation(IDataConnectorValidationContext validationContext, List<PlayerDataDTO> playerData, string clubId)
     {
         //Optimalisation: we could do this in one query using Contains, keep groups per sessionGuid
-        var participantsBySession = playerData.GroupBy(d => d.SessionGuid);
+        var playerDataBySession = playerData.GroupBy(d => d.SessionGuid);
 
-        foreach (var playerDataGroup in participantsBySession)
+        foreach (var playerDataGroup in playerDataBySession)
         {
             var entities = CreatePlayerDataEntities(playerDataGroup, clubId);
 
@@ -876,7 +865,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
     /// <param name="command"></param>
     /// <param name="jsonData"></param>
     /// <returns></returns>
-    protected async Task<(bool returnImmediately, TResponse? response)> HandleNewParticipations(bool allowBothPlayerNumberAndName,
+    protected async Task<(bool forwardToQueue, TResponse? response)> HandleNewParticipations(bool allowBothPlayerNumberAndName,
                                                                                                 ResponseCreator<TCommand, TResponse> responseCreator,
                                                                                                 IDataConnectorValidationContext validationContext,
                                                                                                 string? sessionGuid,
@@ -884,7 +873,6 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
                                                                                                 string jsonData
                                                                                                )
     {
-        var currentCommand = command;
         TResponse response;
         
         //Wait for access to the movementservices (queue is empty, movementdata is available on SQL-server). No serviceinitialisation is in progress.
@@ -902,7 +890,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
             {
                 dtos = JsonSerializer.Deserialize<List<ParticipationDTO>>(jsonData) ?? [];
 
-                Notify(currentCommand, dtos);
+                Notify(command, dtos);
             }
             catch (Exception exc)
             {
@@ -932,7 +920,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool returnImmediately, TResponse? response)> HandleGetMovementRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, string? sessionGuid, TCommand command, string jsonData)
+    protected async Task<(bool forwardToQueue, TResponse? response)> HandleGetMovementRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, string? sessionGuid, TCommand command, string jsonData)
     {
         TResponse response;
 
@@ -945,7 +933,6 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
         try
         {
-            var currentCommand = command;
 
             SectionDTO? dto;
 
@@ -953,7 +940,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
             {
                 dto = JsonSerializer.Deserialize<SectionDTO>(jsonData);
 
-                Notify(currentCommand, dto);
+                Notify(command, dto);
 
                 if (dto == null)
                 {
@@ -971,8 +958,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
             try
             {
-                var section_letters = dto.Letters;
-                var letters = section_letters;
+                var letters = dto.Letters;
 
                 var movementData = await GetMovementFromDatabase(validationContext, sessionGuid, letters);
 
@@ -1005,7 +991,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool returnImmediately, TResponse? response)> HandleGetSessionRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, string? sessionGuid, TCommand command)
+    protected async Task<(bool forwardToQueue, TResponse? response)> HandleGetSessionRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, string? sessionGuid, TCommand command)
     {
         TResponse response;
 
@@ -1020,7 +1006,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         {
             try
             {
-                var movementData = await GetMovementsFromMessageQueueData(validationContext, sessionGuid);
+                var movementData = await GetMovementsFromDatabase(validationContext, sessionGuid);
 
                 if (!movementData.Any())
                 {
@@ -1050,7 +1036,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool returnImmediately, TResponse? response)> HandleGetPlayerRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, TCommand command, string jsonData)
+    protected async Task<(bool forwardToQueue, TResponse? response)> HandleGetPlayerRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, TCommand command, string jsonData)
     {
         TResponse response;
 
@@ -1265,9 +1251,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
 
     protected async Task<(bool isValid, List<string> messages)> CheckMovementData(SectionUpdateDTO updatedSection)
     {
-        var dataToStore = SectionDTO.CreateFromSectionUpdateDTO(updatedSection);
-
-        return await CheckMovementData(dataToStore);
+        return await CheckMovementData(SectionDTO.CreateFromSectionUpdateDTO(updatedSection));
     }
 
     protected async Task<(bool isValid, List<string> messages)> CheckMovementData(SectionDTO newSection)
@@ -1323,7 +1307,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<List<SectionDTO>> GetMovementsFromMessageQueueData(IDataConnectorValidationContext validationContext, string? sessionGuid)
+    protected async Task<List<SectionDTO>> GetMovementsFromDatabase(IDataConnectorValidationContext validationContext, string? sessionGuid)
     {
         var result = await validationContext.GetMovementValidationData(sessionGuid);
 
