@@ -143,14 +143,13 @@ public class DtoHelper
                             extraRounds.Add(newRounds.Single(r=>r.RoundNumber == roundNr).Clone());
                         }
                     }
-                    var tbldto = new TableDTO
+                    tableList.Add(new TableDTO
                     {
                         SessionGuid = originalTable.SessionGuid,
                         SectionLetters = originalTable.SectionLetters,
                         TableNumber = originalTable.TableNumber,
                         Rounds = extraRounds.ToArray()
-                    };
-                    tableList.Add(tbldto);
+                    });
                 }
             }
 
@@ -246,8 +245,7 @@ public class DtoHelper
             select new {section.SessionGuid, Section = section.Letters, section.Winners, IsCombi = section.IsCombiSection || section.Tables.Any(t=>t.TableNumber>=3598), Rounds = from table in section.Tables from round in table.Rounds select round};
         foreach (var q in queryResults)
         {
-            var movement = new DataConnectorMovement(q.Section, q.SessionGuid, q.Winners == 2 ? DataConnectorMovement.NumberOfWinners.Two : DataConnectorMovement.NumberOfWinners.One, q.IsCombi, q.Rounds);
-            yield return movement;
+            yield return new DataConnectorMovement(q.Section, q.SessionGuid, q.Winners == 2 ? DataConnectorMovement.NumberOfWinners.Two : DataConnectorMovement.NumberOfWinners.One, q.IsCombi, q.Rounds);
         }
     }
 
@@ -259,29 +257,29 @@ public class DtoHelper
     /// <returns></returns>
     public static RoundDTO GetRoundOnTable(SectionDTO section, ResultDTO result)
     {
-        return (from b in
+        return (from tableRound in
                     from table in section.Tables
                     from rnd in table.Rounds
                     where table.SessionGuid == result.SessionGuid &&
                           table.SectionLetters == result.SectionLetters &&
                           table.TableNumber == result.TableNumber
                     select new { table, rnd }
-                where b.rnd.RoundNumber == result.RoundNumber
-                select b.rnd
+                where tableRound.rnd.RoundNumber == result.RoundNumber
+                select tableRound.rnd
         ).SingleOrDefault();
     }
 
     public static RoundDTO GetRoundOnTable(SectionDTO section, TdCallDTO tdCall)
     {
-        return (from b in
+        return (from tableRound in
                     from table in section.Tables
                     from rnd in table.Rounds
                     where table.SessionGuid == tdCall.SessionGuid &&
                           table.SectionLetters == tdCall.SectionLetters &&
                           table.TableNumber == tdCall.TableNumber
                     select new { table, rnd }
-                where b.rnd.RoundNumber == tdCall.RoundNumber
-                select b.rnd
+                where tableRound.rnd.RoundNumber == tdCall.RoundNumber
+                select tableRound.rnd
         ).SingleOrDefault();
     }
 

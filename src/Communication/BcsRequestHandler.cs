@@ -62,7 +62,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
         }
 
         bool continueReading = true;
-        int? eventQueueItemid = null;
+        int? eventQueueItemId = null;
 
         // The command is also needed if deserializing the request fails below,
         // so it is declared here and filled in inside the try block.
@@ -320,7 +320,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                     try
                     {
                         lastId = JsonSerializer.Deserialize<int>(bcsRequest.SerializedData);
-                        eventQueueItemid = lastId;
+                        eventQueueItemId = lastId;
                     }
                     catch (Exception exception)
                     {
@@ -399,7 +399,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                 && response.RequestCommand != DataConnectorCommunicator.DataConnectorCommandsFromBCS.Ping
                 && response.SerializedData.Length > 4) // 4 = number of character of an JSON array '[]'
             {
-                LogRequest(bcsRequest, eventQueueItemid);
+                LogRequest(bcsRequest, eventQueueItemId);
                 LogResponse(response);
             }
 
@@ -427,10 +427,10 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                 "SessionGuid: '" + request.SessionGuid + "'");
 
             // The string result may be empty, if nothing has to be logged.
-            var (int1, int2) = DataConnectorServerLogger.CreateRequestLogContent(dataConnectorLogRecord, eventQueueItemId);
-            BcsRequestHandlingLogger.Debug(int1);
-            if (!int2.IsNullOrEmpty())
-                BcsRequestHandlingLogger.Debug(int2);
+            var (header, json) = DataConnectorServerLogger.CreateRequestLogContent(dataConnectorLogRecord, eventQueueItemId);
+            BcsRequestHandlingLogger.Debug(header);
+            if (!json.IsNullOrEmpty())
+                BcsRequestHandlingLogger.Debug(json);
         }
         catch (Exception exception)
         {
@@ -451,11 +451,11 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                 "SessionGuid: '" + response.SessionGuid + "'");
 
             // The string result may be empty, if nothing has to be logged.
-            var (int1, int2) = DataConnectorServerLogger.CreateResponseLogContent(dataConnectorLogRecord,
+            var (header, json) = DataConnectorServerLogger.CreateResponseLogContent(dataConnectorLogRecord,
                 response.DataType, response.ErrorType, eventQueueItemId);
-            BcsRequestHandlingLogger.Debug(int1);
-            if (!int2.IsNullOrEmpty())
-                BcsRequestHandlingLogger.Debug(int2);
+            BcsRequestHandlingLogger.Debug(header);
+            if (!json.IsNullOrEmpty())
+                BcsRequestHandlingLogger.Debug(json);
         }
         catch (Exception exception)
         {
@@ -465,47 +465,47 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
 
     private async Task<(bool, BcsResponse)> Accept(BcsResponseCreator responseCreator,
         IDataConnectorEventqueueContext eventQueueContext, string guid,
-        DataConnectorCommunicator.DataConnectorCommandsFromBCS bcsCommand, int lastQueuItemId)
+        DataConnectorCommunicator.DataConnectorCommandsFromBCS bcsCommand, int lastQueueItemId)
     {
-        ScoringProgramDataConnectorCommands scPCommand;
+        ScoringProgramDataConnectorCommands scoringProgramCommand;
         switch (bcsCommand)
         {
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptInitData:
-                scPCommand = ScoringProgramDataConnectorCommands.InitData;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.InitData;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptContinueData:
-                scPCommand = ScoringProgramDataConnectorCommands.ContinueData;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.ContinueData;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptSectionUpdateData:
-                scPCommand = ScoringProgramDataConnectorCommands.PollSectionUpdateData;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.PollSectionUpdateData;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptMovementUpdateData:
-                scPCommand = ScoringProgramDataConnectorCommands.PollMovementUpdateData;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.PollMovementUpdateData;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptQuavovio2UpdateData:
-                scPCommand = ScoringProgramDataConnectorCommands.PollQueueForQuavovio2Settings;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.PollQueueForQuavovio2Settings;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptQuavovio3UpdateData:
-                scPCommand = ScoringProgramDataConnectorCommands.PollQueueForQuavovio3Settings;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.PollQueueForQuavovio3Settings;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptResults:
-                scPCommand = ScoringProgramDataConnectorCommands.PollQueueForResults;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.PollQueueForResults;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptTdCalls:
-                scPCommand = ScoringProgramDataConnectorCommands.PollAllTdCalls;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.PollAllTdCalls;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptPlayerData:
-                scPCommand = ScoringProgramDataConnectorCommands.SendPlayerChange;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.SendPlayerChange;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptParticipations:
-                scPCommand = ScoringProgramDataConnectorCommands.SendParticipationChange;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.SendParticipationChange;
                 break;
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptHandrecords:
-                scPCommand = ScoringProgramDataConnectorCommands.SendHandrecord;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.SendHandrecord;
                 break;
             // Note AcceptShutdown is not available to the BCS
             case DataConnectorCommunicator.DataConnectorCommandsFromBCS.AcceptAddedSessionData:
-                scPCommand = ScoringProgramDataConnectorCommands.PollAddedSessions;
+                scoringProgramCommand = ScoringProgramDataConnectorCommands.PollAddedSessions;
                 break;
             default:
                 throw new ArgumentOutOfRangeException(nameof(bcsCommand), bcsCommand,
@@ -514,7 +514,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
         
         try
         {
-            await eventQueueContext.AcceptQueueDataFromScoringProgram(guid, scPCommand, lastQueuItemId);
+            await eventQueueContext.AcceptQueueDataFromScoringProgram(guid, scoringProgramCommand, lastQueueItemId);
             var response = responseCreator.CreateOkResponse($"{bcsCommand} executed.");
             return (true, response);
         }
@@ -541,8 +541,8 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                 var response = responseCreator.CreateNoDataResponse("No data");
                 return (true, response);                
             }
-            var lastQueuItemId = queue.Last().Data;
-            var maybeInitDto = JsonSerializer.Deserialize<InitDTO>(lastQueuItemId);
+            var serializedInitData = queue.Last().Data;
+            var maybeInitDto = JsonSerializer.Deserialize<InitDTO>(serializedInitData);
             if (maybeInitDto is null)
             {
                 var response = responseCreator.CreateNoDataResponse("No data");
@@ -550,7 +550,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
             }
             else
             {
-                var response = responseCreator.CreateQueueDataResponse(queue.MaxOrDefault(data => data.Id), lastQueuItemId);
+                var response = responseCreator.CreateQueueDataResponse(queue.MaxOrDefault(data => data.Id), serializedInitData);
                 return (true, response);
             }
         }
@@ -659,8 +659,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                 return (false, response);
             }
 
-            var responseNoData = responseCreator.CreateOkResponse("BCSManagementResponseDTO results processed.");
-            return (true, responseNoData);
+            return (true, responseCreator.CreateOkResponse("BCSManagementResponseDTO results processed."));
         }
         finally
         {
@@ -681,12 +680,12 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
 
             // Delete movement and player data for events that no longer exist,
             // keeping events whose init data is still queued.
-            var allEventGuids = await eventQueueContext.GetAllSessionGuidsFromMovementValidationData();
-            List<string> AllEventGuids = allEventGuids.Select(guid => guid.Item1).ToList();
+            var sessionGuidsByEvent = await eventQueueContext.GetAllSessionGuidsFromMovementValidationData();
+            List<string> allEventGuids = sessionGuidsByEvent.Select(eventSessions => eventSessions.Item1).ToList();
             List<string> existingEventGuids = dto.SessionInformation.Select(si => si.EventGuid).ToList();
             var eventGuidsOfQueuedInitData =
                 await GetEventGuidsOfQueuedInitData(eventQueueContext);
-            List<string> deletedEventGuids = AllEventGuids.Except(existingEventGuids).Except(eventGuidsOfQueuedInitData)
+            List<string> deletedEventGuids = allEventGuids.Except(existingEventGuids).Except(eventGuidsOfQueuedInitData)
                 .ToList();
 
             await eventQueueContext.RemoveMovementDataForDeletedSessions(deletedEventGuids);
@@ -841,9 +840,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                 var response = responseCreator.CreateNoDataResponse("No data");
                 return (true, response);
             }
-            var response1 =
-                responseCreator.CreateQueueDataResponse(nextData.Id, nextData.Data);
-            return (true, response1);
+            return (true, responseCreator.CreateQueueDataResponse(nextData.Id, nextData.Data));
         }
         catch (Exception exception)
         {
@@ -998,8 +995,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
             }
             else
             {
-                int lastId = quavovioSettings.Id;
-                var response = responseCreator.CreateQueueDataResponse(lastId, quavovioSettings.Data);
+                var response = responseCreator.CreateQueueDataResponse(quavovioSettings.Id, quavovioSettings.Data);
                 return (true, response);
             }
         }
@@ -1018,9 +1014,9 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
         try
             {
                 Notify(DataConnectorCommunicator.DataConnectorCommandsFromBCS.PollQueueForShutDownRequest, "");
-                var owner = await eventQueueContext.GetNewManagementRequestFromScoringProgram();
+                var managementRequest = await eventQueueContext.GetNewManagementRequestFromScoringProgram();
 
-                return owner is null ? 
+                return managementRequest is null ? 
                     responseCreator.CreateNoDataResponse("No data") : 
                     responseCreator.CreateDataResponse("");                 
             }
