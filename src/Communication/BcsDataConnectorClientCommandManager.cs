@@ -34,7 +34,7 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
         private int _lastUpdateQuavovio2SettingsDataQueueItemId = 0;
         private int _lastUpdateQuavovio3SettingsDataQueueItemId = 0;
         private int _lastUpdateSectionDataQueueItemId = 0;
-        private int _lastAddedSessionDataQueuItemId = 0;
+        private int _lastAddedSessionDataQueueItemId = 0;
         private int _lastTdCallQueueItemId = 0;
         private int _lastResultQueueItemId = 0;
         private int _lastParticipationQueueItemId = 0;
@@ -497,7 +497,7 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
             if (response.LastQueueItemId > 0)
             {
                 LogMethodEntry(nameof(PollForAddedSessionAsync), ("eventGuid", eventGuid));
-                _lastAddedSessionDataQueuItemId = response.LastQueueItemId;
+                _lastAddedSessionDataQueueItemId = response.LastQueueItemId;
             }
             return response;
         }
@@ -623,7 +623,7 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
         public async Task<BcsResponse> AcceptAddedSessionData(string eventGuid, int? lastAddedSessionDataQueueItemId = null)
         {
             LogMethodEntry(nameof(AcceptAddedSessionData), ("eventGuid", eventGuid), ("lastAddedSessionDataQueueItemId", lastAddedSessionDataQueueItemId));
-            var serializedRequest = JsonSerializer.Serialize(lastAddedSessionDataQueueItemId ?? _lastAddedSessionDataQueuItemId);
+            var serializedRequest = JsonSerializer.Serialize(lastAddedSessionDataQueueItemId ?? _lastAddedSessionDataQueueItemId);
             return await SendDataAsync(serializedRequest, DataConnectorCommandsFromBCS.AcceptAddedSessionData, eventGuid, false);
         }
 

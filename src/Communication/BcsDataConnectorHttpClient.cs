@@ -227,7 +227,7 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
         // The http transport holds no connection open, so it is always active.
         public override bool IsActive => true;
 
-        // http-only in this phase: there is no connect handshake, and no reason to pretend one works.
+        // http-only: there is no connect handshake, and no reason to pretend one works.
         public override (DataConnectorResponseData, string, ErrorType) Connect(string connectionName)
             => (DataConnectorResponseData.None, "Not implemented for http", ErrorType.NotImplemented);
 
@@ -315,14 +315,13 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
             // BCS-448.
             if (!await GetServerAccessAsync())
             {
-                BcsResponse timedOut = new()
+                return new BcsResponse
                 {
                     RequestCommand = command,
                     DataType = DataConnectorResponseData.Error,
                     ErrorType = ErrorType.ConnectionTimedOut,
                     SerializedData = JsonSerializer.Serialize("Connection timed out."),
                 };
-                return timedOut;
             }
 
             try
@@ -368,10 +367,8 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
                     {
                         if (httpResponse.IsSuccessStatusCode)
                         {
-                            BcsResponse bcsResponse = JsonSerializer.Deserialize<BcsResponse>(await httpResponse.Content.ReadAsStringAsync())
+                            return JsonSerializer.Deserialize<BcsResponse>(await httpResponse.Content.ReadAsStringAsync())
                                 ?? new BcsResponse { RequestCommand = command, DataType = DataConnectorResponseData.Error, SerializedData = JsonSerializer.Serialize("Empty response") };
-
-                            return bcsResponse;
                         }
                         else
                         {
@@ -389,20 +386,17 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
                 }
 
 
-                BcsResponse response = new() { RequestCommand = command, DataType = DataConnectorResponseData.Error, ErrorType = ErrorType.NoConnection };
-
-                return response;
+                return new BcsResponse { RequestCommand = command, DataType = DataConnectorResponseData.Error, ErrorType = ErrorType.NoConnection };
             }
             catch (System.Exception ex)
             {
                 CompositeErrorLogger.Error(ex);
-                BcsResponse response = new()
+                return new BcsResponse
                 {
                     RequestCommand = command,
                     DataType = DataConnectorResponseData.Error,
                     SerializedData = JsonSerializer.Serialize(ex.Message),
                 };
-                return response;
             }
             finally
             {

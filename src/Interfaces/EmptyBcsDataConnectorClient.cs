@@ -203,7 +203,7 @@ public class EmptyBcsDataConnectorClient : IBcsDataConnectorClient
         };
     }
     public async Task<BcsResponse> AcceptContinueData(
-        int? lastCpntinueDataQueueItemId = null)
+        int? lastContinueDataQueueItemId = null)
     {
         return new BcsResponse
         {

@@ -38,8 +38,8 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Interfaces
         Task<BcsResponse> SendHandrecordsAsync(IEnumerable<HandrecordDTO> dtos);
         Task<BcsResponse> SendTdCallStatusUpdatesAsync(IEnumerable<TdCallDTO> dtos);
 
-        Task<BcsResponse> AcceptInitData(int? lastInitiDataQueueItemId = null);
-        Task<BcsResponse> AcceptContinueData(int? lastInitiDataQueueItemId = null);
+        Task<BcsResponse> AcceptInitData(int? lastInitDataQueueItemId = null);
+        Task<BcsResponse> AcceptContinueData(int? lastContinueDataQueueItemId = null);
         Task<BcsResponse> AcceptMovementUpdateData(string sessionGuid, int? lastMovementUpdateDataQueueItemId = null);
         Task<BcsResponse> AcceptQuavovioSettingsUpdateData(string sessionGuid, int? lastQuavovio2SettingsUpdateDataQueueItemId = null, int? lastQuavovio3SettingsUpdateDataQueueItemId = null);
         Task<BcsResponse> AcceptSectionUpdateData(string sessionGuid, int? lastSectionUpdateDataQueueItemId = null);
