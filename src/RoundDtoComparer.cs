@@ -4,13 +4,13 @@ namespace BellaLin.Quavovio.DataConnectorClasses {
 
     public class RoundDtoComparer: IEqualityComparer<RoundDTO> {
         public bool Equals(RoundDTO first, RoundDTO second) {
-            if ( (object)first == (object)second ) {
+            if ( first == second ) {
                 return true;
             }
-            if ( (object)first == null && (object)second == null ) {
+            if ( first == null && second == null ) {
                 return true;
             }
-            if ( (object)first == null || (object)second == null ) {
+            if ( first == null || second == null ) {
                 return false;
             }
             return first.SessionGuid == second.SessionGuid

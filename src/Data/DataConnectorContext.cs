@@ -214,11 +214,11 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Data
 		}
 
 		public async Task<List<(string SessionGuid, string SectionLetters)>> GetSectionIdsForScoringGroup(
-			string sessionGuid, int scoringGroupId)
+			string sessionGuid, int scoringGroupNumber)
 		{
 			var list = await MovementData
 				.Where(ClubIdFilterForMovementValidationData)
-				.Where(data => data.SessionGuid == sessionGuid && data.ScoringGroupId == scoringGroupId)
+				.Where(data => data.SessionGuid == sessionGuid && data.ScoringGroupId == scoringGroupNumber)
 				.Select(data => new { data.SessionGuid, data.SectionLetters }).ToListAsync();
 
 			return list.Select(t => (t.SessionGuid, t.SectionLetters)).ToList();

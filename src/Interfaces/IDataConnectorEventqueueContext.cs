@@ -42,9 +42,9 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Interfaces
         Task RemoveStatusItems();
         Task RemoveAllSetSessionRecords();
         // Drop movement & player data tied to sessions that were deleted.
-        Task RemovePlayerDataForDeletedSessions(IEnumerable<string> deletedSessionGuids);
+        Task RemovePlayerDataForDeletedSessions(IEnumerable<string> deletedEventGuids);
 
-        Task RemoveMovementDataForDeletedSessions(IEnumerable<string> deletedSessionGuids);
+        Task RemoveMovementDataForDeletedSessions(IEnumerable<string> deletedEventGuids);
 
         Task<FromBCS> GetSingleStatusInfo();
 
