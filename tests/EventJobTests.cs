@@ -11,7 +11,7 @@ using Bcs = BellaLin.Quavovio.DataConnectorClasses.DataConnectorCommunicator.Dat
 namespace BellaLin.Quavovio.DataConnector.Tests;
 
 /// <summary>
-/// Jobs 1-7 of the event: each flow driven through both handlers of one service, as the program joins them.
+/// The event's flows: each driven through both handlers of one service, as the program joins them.
 /// </summary>
 public class EventJobTests : ServiceUser
 {

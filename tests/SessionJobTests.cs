@@ -13,7 +13,7 @@ using Sp = BellaLin.Quavovio.DataConnector.ScoringProgramClient.ScoringProgramDa
 namespace BellaLin.Quavovio.DataConnector.Tests;
 
 /// <summary>
-/// Jobs 8 to 14 of issue 4: section and scoring-group updates, added sessions, Quavovio settings, management, status
+/// The session's flows: section and scoring-group updates, added sessions, Quavovio settings, management, status
 /// notifications with the starting gate, and multiclub; each driven through both handlers of one service.
 /// </summary>
 public class SessionJobTests : ServiceUser
