@@ -249,7 +249,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
                 case DataConnectorCommunicator.DataConnectorCommandsFromBCS.PollAddedSessionData:
                 {
                     forwardToScoringProgramQueue = false;
-                    (_, response) = await HandleAddedSessionDataDataRequest(eventQueueContext, bcsRequest);
+                    (_, response) = await HandleAddedSessionDataRequest(eventQueueContext, bcsRequest);
                     break;
                 }
 
@@ -819,7 +819,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
         }
     }
 
-    private async Task<(bool, BcsResponse)> HandleAddedSessionDataDataRequest(
+    private async Task<(bool, BcsResponse)> HandleAddedSessionDataRequest(
         IDataConnectorEventqueueContext eventQueueContext, BcsRequest request)
     {
         var command = request.Command;
@@ -827,7 +827,7 @@ public class BcsRequestHandler : RequestHandler<DataConnectorCommunicator.DataCo
         var responseCreator =
             new BcsResponseCreator("", command, DataConnectorResponseData.AddedSessionDTO);
 
-        if (!await GetServerAccessAsync(calledMethodName: nameof(HandleAddedSessionDataDataRequest)))
+        if (!await GetServerAccessAsync(calledMethodName: nameof(HandleAddedSessionDataRequest)))
         {
             var timeoutResponse = responseCreator.CreateTimeOutResponse("");
             return (false, timeoutResponse);
