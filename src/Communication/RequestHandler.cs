@@ -920,7 +920,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool forwardToQueue, TResponse? response)> HandleGetMovementRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, string? sessionGuid, TCommand command, string jsonData)
+    protected async Task<(bool succeeded, TResponse? response)> HandleGetMovementRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, string? sessionGuid, TCommand command, string jsonData)
     {
         TResponse response;
 
@@ -991,7 +991,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool forwardToQueue, TResponse? response)> HandleGetSessionRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, string? sessionGuid, TCommand command)
+    protected async Task<(bool succeeded, TResponse? response)> HandleGetSessionRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, string? sessionGuid, TCommand command)
     {
         TResponse response;
 
@@ -1036,7 +1036,7 @@ public abstract class RequestHandler<TCommand, TRequest, TResponse>
         }
     }
 
-    protected async Task<(bool forwardToQueue, TResponse? response)> HandleGetPlayerRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, TCommand command, string jsonData)
+    protected async Task<(bool succeeded, TResponse? response)> HandleGetPlayerRequest(ResponseCreator<TCommand, TResponse> responseCreator, IDataConnectorValidationContext validationContext, TCommand command, string jsonData)
     {
         TResponse response;
 
