@@ -24,6 +24,8 @@ public class ClientTests : ServiceUser
         var client = BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.Http, "club", "licence", "http://127.0.0.1:5781/");
 
         Assert.Equal("http://127.0.0.1:5781", Assert.IsType<BcsDataConnectorHttpClient>(client).UrlRoot);
+        var localHost = BcsDataConnectorClientProvider.GetClient(DataConnectorConnectionMode.HttpLocalHost, "club", "licence");
+        Assert.Equal(BcsDataConnectorHttpClient.LocalHostUrl, Assert.IsType<BcsDataConnectorHttpClient>(localHost).UrlRoot);
     }
 
     [Fact]

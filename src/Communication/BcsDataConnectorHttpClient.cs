@@ -204,6 +204,7 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
             _instance ??= new BcsDataConnectorHttpClient();
             _instance._clubId = clubId;
             _instance._licenceKey = licenceKey;
+            _instance._baseAddress = null;
             UseLocalHost = useLocalHost;
             return _instance;
         }
@@ -367,8 +368,11 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
                     {
                         if (httpResponse.IsSuccessStatusCode)
                         {
-                            return JsonSerializer.Deserialize<BcsResponse>(await httpResponse.Content.ReadAsStringAsync())
-                                ?? new BcsResponse { RequestCommand = command, DataType = DataConnectorResponseData.Error, SerializedData = JsonSerializer.Serialize("Empty response") };
+                            using (httpResponse)
+                            {
+                                return JsonSerializer.Deserialize<BcsResponse>(await httpResponse.Content.ReadAsStringAsync())
+                                    ?? new BcsResponse { RequestCommand = command, DataType = DataConnectorResponseData.Error, SerializedData = JsonSerializer.Serialize("Empty response") };
+                            }
                         }
                         else
                         {
@@ -382,7 +386,7 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
                             }
                         }
                     }
-                    httpResponse = null;
+                    httpResponse?.Dispose();
                 }
 
 
