@@ -601,7 +601,8 @@ namespace BellaLin.Quavovio.DataConnectorClasses.Communication
             if(bm3QueueItemId > 0)
             {
                 var serializedRequest = JsonSerializer.Serialize(bm3QueueItemId);
-                response = await SendDataAsync(serializedRequest, DataConnectorCommandsFromBCS.AcceptQuavovio3UpdateData, sessionGuid, false);
+                var bm3Response = await SendDataAsync(serializedRequest, DataConnectorCommandsFromBCS.AcceptQuavovio3UpdateData, sessionGuid, false);
+                if (response?.DataType != DataConnectorResponseData.Error) response = bm3Response;
             }
             if (response == null) response = new BcsResponse()
             {
