@@ -64,6 +64,14 @@ public abstract class DataConnectorCommunicationHttpServer<
 			catch (Exception e)
 			{
 				WriteToConsole($"ERROR while serving {_current.Request.HttpMethod} {_current.Request.Url?.AbsolutePath}: '{e.Message}'.");
+				try
+				{
+					Respond(_cycleResponseCreator.CreateErrorResponse(e));
+				}
+				catch (Exception)
+				{
+					// The answer was already under way, or the client is gone.
+				}
 			}
 			finally
 			{
@@ -291,6 +299,7 @@ internal abstract class DataConnectorCommunicationPipeServer<TCommand, TRequest,
 			catch (Exception e)
             {
                 DataConnectorLogger.LogError(e, LoggingSource);
+                this.Respond(_cycleResponseCreator.CreateErrorResponse(e));
             }
 		}
 	}
@@ -322,6 +331,8 @@ internal abstract class DataConnectorCommunicationPipeServer<TCommand, TRequest,
 		{
 			if (disposing && _server != null)
 			{
+				this._connectionTimer?.Dispose();
+				this._cancellationTokenSource?.Dispose();
 				this._server.Dispose();
 				this._server.Close();
 				if (this._writer != null)
