@@ -1361,7 +1361,7 @@ public class ScoringProgramRequestHandler : RequestHandler<ScoringProgramDataCon
                     return true;
                 }
                 string executable;
-                var infoPathKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BellaLin BV\BCS.Net\InfoForExternalProgram");
+                using var infoPathKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BellaLin BV\BCS.Net\InfoForExternalProgram");
                 if (infoPathKey == null)
                 {
                     return false;
