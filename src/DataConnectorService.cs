@@ -75,6 +75,7 @@ public sealed class DataConnectorService
                 try
                 {
                     using var server = create();
+                    using var registration = cancellationToken.Register(server.Dispose);
                     await server.RunAsync();
                 }
                 catch (Exception e)
